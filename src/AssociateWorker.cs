@@ -7,7 +7,6 @@ using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Default.EventArgs;
 using PELDEBEX.Client.Framework.Email.Action.EventArgs;
-using PELDEBEX.Client.Framework.Entity;
 using PELDEBEX.Client.Framework.Entity.EntityDetail.EventArgs;
 using PELDEBEX.Client.Framework.Main.BusinessPanel.EventArgs;
 using PELDEBEX.Client.Framework.Main.EventArgs;
@@ -21,7 +20,6 @@ using PELDEBEX.ServerCluster.Object;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Access.Cache.Shared;
 using PELDEBEX.Client.Framework.Default.Types;
-using PELDEBEX.Client.Email.Item;
 using PELDEBEX.Client.MetaData.Item;
 using Microsoft.Extensions.Logging;
 

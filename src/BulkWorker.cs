@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 using PELDEBEX.Client.Utils.Common;
-using PELDEBEX.ServerCluster.Client;
 using PELDEBEX.ServerCluster.Email;
 using PELDEBEX.ServerCluster.Extension;
 using PELDEBEX.ServerCluster.MetaData;
@@ -12,6 +11,7 @@ using PELDEBEX.ServerCluster.Property;
 using PELDEBEX.Utils.Common;
 using PELDEBEX.Library.ClientLibrary;
 using Contact = PELDEBEX.ServerCluster.Property.Contact;
+using Entity = PELDEBEX.ServerCluster.Object.Entity;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Language;
 using Microsoft.Extensions.Logging;
@@ -50,7 +50,7 @@ namespace PELDEBEX.Client.Email.Action
             string prefix = "FormEmailSenderUI.BulkMailTag.";
             if (type == BulkMailType.Company)
                 prefix += "Company.";
-            else if (type == BulkMailType.Contact)
+            else if (type == BulkMailType.Cluster)
                 prefix += "Contact.";
           
             // The usage description is read as comma-separated fields: field 0 is the label key,
@@ -65,7 +65,7 @@ namespace PELDEBEX.Client.Email.Action
             labelName = LanguageService.GetString(prefix + labelName);
             bool exclude = System.Convert.ToBoolean(Format.GetDescription(usage).Split(',')[2]);
             BulkMailTag bulkMailTag = new BulkMailTag(labelName, datas[1], exclude);
-            if (type == BulkMailType.Contact)
+            if (type == BulkMailType.Cluster)
                 bulkMailTag.Category = BulkMailTagCategory.Contact;
             if (type == BulkMailType.Company)
                 bulkMailTag.Category = BulkMailTagCategory.Company;
@@ -100,11 +100,11 @@ namespace PELDEBEX.Client.Email.Action
             }
 
             // Add basic infomation of a contact as tags
-            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactFirstName, BulkMailType.Contact, rightContact.Contact.FirstName));
-            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactLastName, BulkMailType.Contact, rightContact.Contact.LastName));
-            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactJobTitle, BulkMailType.Contact, rightContact.Contact.JobTitle));
-            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactTitle, BulkMailType.Contact, rightContact.Contact.Prefix));
-            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactMiddleName, BulkMailType.Contact, rightContact.Contact.MiddleName));
+            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.FirstName, BulkMailType.Cluster, rightContact.Contact.FirstName));
+            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.LastName, BulkMailType.Cluster, rightContact.Contact.LastName));
+            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactJobTitle, BulkMailType.Cluster, rightContact.Contact.JobTitle));
+            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactTitle, BulkMailType.Cluster, rightContact.Contact.Prefix));
+            bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactMiddleName, BulkMailType.Cluster, rightContact.Contact.MiddleName));
 
             // Add phone number as tags
             if (rightContact.PhoneNumbers != null && rightContact.PhoneNumbers.Count > 0)
@@ -116,24 +116,24 @@ namespace PELDEBEX.Client.Email.Action
                     // number yields both a telephone tag and an office-telephone tag.
                     if (phoneNumber.IsDefault)
                     {
-                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactTelephone, BulkMailType.Contact, contactPhone));
+                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactTelephone, BulkMailType.Cluster, contactPhone));
                     }
 
                     if (phoneNumber.Label == "office")
                     {
-                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactOfficeTelephone, BulkMailType.Contact, contactPhone));
+                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactOfficeTelephone, BulkMailType.Cluster, contactPhone));
                     }
                     else if (phoneNumber.Label == "mobile")
                     {
-                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactMobileTelephone, BulkMailType.Contact, contactPhone));
+                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactMobileTelephone, BulkMailType.Cluster, contactPhone));
                     }
                     else if (phoneNumber.Label == "fax")
                     {
-                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactFaxTelephone, BulkMailType.Contact, contactPhone));
+                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactFaxTelephone, BulkMailType.Cluster, contactPhone));
                     }
                     else if (phoneNumber.Label == "other")
                     {
-                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactOtherTelephone, BulkMailType.Contact, contactPhone));
+                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactOtherTelephone, BulkMailType.Cluster, contactPhone));
                     }
                 }
             }
@@ -146,16 +146,16 @@ namespace PELDEBEX.Client.Email.Action
                     string contactAddress = postAddress.ToString();
                     if (postAddress.IsDefault)
                     {
-                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactAddress, BulkMailType.Contact, contactAddress));
+                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactAddress, BulkMailType.Cluster, contactAddress));
                     }
 
                     if (postAddress.Label == "office")
                     {
-                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactOfficeAddress, BulkMailType.Contact, contactAddress));
+                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactOfficeAddress, BulkMailType.Cluster, contactAddress));
                     }
                     else if (postAddress.Label == "other")
                     {
-                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactOtherAddress, BulkMailType.Contact, contactAddress));
+                        bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.ContactOtherAddress, BulkMailType.Cluster, contactAddress));
                     }
                 }
             }

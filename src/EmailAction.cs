@@ -9,7 +9,6 @@ namespace PELDEBEX.Client.Email.Action
     using PELDEBEX.Client.Access.Cache.Shared;
     using PELDEBEX.Client.Access.Proxy;
     using PELDEBEX.Client.Global;
-    using PELDEBEX.Client.Entity;
     using PELDEBEX.Client.Framework;
     using PELDEBEX.Client.Framework.Attributes;
     using PELDEBEX.Client.Framework.Business;

@@ -1,7 +1,6 @@
 namespace PELDEBEX.Client.Email.Action {
 	using DevExpress.Utils;
 	using DevExpress.XtraBars;
-	using DevExpress.XtraBars.Docking;
 	using DevExpress.XtraEditors;
 	using DevExpress.XtraEditors.Repository;
 	using DevExpress.XtraTreeList;
@@ -17,21 +16,15 @@ namespace PELDEBEX.Client.Email.Action {
 	using System.Linq;
 	using System.Windows.Forms;
 	using PELDEBEX.Client.Access.Proxy;
-	using PELDEBEX.Client.Config.Registry.Collection;
-	using PELDEBEX.Client.Config.Registry.Item;
-	using PELDEBEX.Client.Event;
 	using PELDEBEX.Client.Framework;
 	using PELDEBEX.Client.Framework.Business;
 	using PELDEBEX.Client.Framework.Default.EventArgs;
 	using PELDEBEX.Client.Global;
 	using PELDEBEX.Client.Icon;
 	using PELDEBEX.Client.Language;
-	using PELDEBEX.Client.Library;
-	using PELDEBEX.Client.List.Default;
 	using PELDEBEX.Library.BaseTreeList;
 	using PELDEBEX.Library.FormLibrary;
 	using PELDEBEX.ServerCluster.Email;
-	using PELDEBEX.ServerCluster.Service;
 	using PELDEBEX.Utils.Common;
 	using PELDEBEX.ServerCluster.MetaData;
     using PELDEBEX.ServerCluster.Object;
@@ -297,9 +290,9 @@ namespace PELDEBEX.Client.Email.Action {
 		/// </summary>
 		private void tabArea() {
 			#region Recipient Page
-			// None and Employee mailings open directly on the recipient list page; other types
-			// start on the recipient and tag page.
-			if (this.bulkEmailType == BulkMailType.None || this.bulkEmailType == BulkMailType.Employee)
+			// None, Employee and Project mailings open directly on the recipient list page; other
+			// types start on the recipient and tag page.
+			if (this.bulkEmailType == BulkMailType.None || this.bulkEmailType == BulkMailType.Employee || this.bulkEmailType == BulkMailType.Project)
 			{
 				tabActionType = FormMode.SetMails;
 			}
@@ -513,9 +506,10 @@ namespace PELDEBEX.Client.Email.Action {
                 var metas = ServerProvider.Server.ContactMetaDB.LoadAll();
                 foreach (var item in metas)
                 {
-                    // The tag text comes from the metadata description, with each "<>" replaced by
-                    // "<:>", and these tags start unchecked.
-                    var strTag = "[<:>" + item.Description.Replace("<>", "<:>")+"<:>";
+                    // The tag text is the one BulkWorker gives custom fields: the metadata
+                    // description in doubled braces with spaces as underscores, e.g. {{Birth_Date}};
+                    // these tags start unchecked.
+                    var strTag = string.Format("{{{{{0}}}}}", item.Description.Replace(" ", "_"));
                     var tag = new BulkMailTag(item.Description, strTag, false)
                     {
                         Category = BulkMailTagCategory.General,
@@ -533,7 +527,7 @@ namespace PELDEBEX.Client.Email.Action {
                 var metas = ServerProvider.Server.CompanyMetaDB.LoadAll();
                 foreach (var item in metas)
                 {
-                    var strTag = "[<:>" + item.Description.Replace("<>", "<:>") + "<:>";
+                    var strTag = string.Format("{{{{{0}}}}}", item.Description.Replace(" ", "_"));
                     var tag = new BulkMailTag(item.Description, strTag, false)
                     {
                         Category = BulkMailTagCategory.Company,
@@ -816,9 +810,9 @@ namespace PELDEBEX.Client.Email.Action {
 		}
 
 		private void SaveChanges() {
-			// None and Employee mailings skip the tag grid and send the plain recipient list,
-			// without tag values.
-			if (this.bulkEmailType == BulkMailType.None || this.bulkEmailType == BulkMailType.Employee) {
+			// None, Employee and Project mailings skip the tag grid and send the plain recipient
+			// list, without tag values.
+			if (this.bulkEmailType == BulkMailType.None || this.bulkEmailType == BulkMailType.Employee || this.bulkEmailType == BulkMailType.Project) {
 				this.BulkEmailInfo = new BulkEmailInfo();
 				this.BulkEmailInfo.AddRecipients(this.BulkRecipients);
 			} else {

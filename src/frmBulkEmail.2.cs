@@ -6,21 +6,15 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using PELDEBEX.Client.Control;
 using PELDEBEX.Client.Framework;
-using PELDEBEX.Client.Framework.AddinManager;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Default.EventArgs;
 using PELDEBEX.Library.BaseTreeList;
-using PELDEBEX.Library.CommonLibrary;
+using PELDEBEX.Utils.Common;
 using PELDEBEX.Library.FormLibrary;
-using PELDEBEX.Library.ZENVITECGrid;
-using PELDEBEX.ServerCluster.Common;
-using PELDEBEX.ServerCluster.Company;
-using PELDEBEX.ServerCluster.Contact;
+using PELDEBEX.ServerCluster.Object;
 using PELDEBEX.ServerCluster.Email;
 using PELDEBEX.ServerCluster.MetaData;
-using PELDEBEX.ServerCluster.User;
 using PELDEBEX.Client.Access.Proxy;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;
@@ -34,7 +28,7 @@ namespace PELDEBEX.Client.Email.Action
 {
     /// <summary>
     /// Wizard dialog that hosts the recipient tree list. It moves between three states (confirm
-    /// recipients, fill tag details, or a single confirm-and-finish step) and builds an EmailBulk
+    /// recipients, fill tag details, or a single confirm-and-finish step) and builds a BulkEmailInfo
     /// that the caller reads through BulkEmail after the dialog returns OK.
     /// </summary>
     public class frmBulkEmail : DevExpress.XtraEditors.XtraForm, ITreeListHost<Recipient>
@@ -46,7 +40,7 @@ namespace PELDEBEX.Client.Email.Action
         private LabelControl m_lblInfo2;
         private LabelControl m_lblInfo3;
         private TextEdit m_txtLabel;
-        private ctrlBaseTreeList<Recipient> m_lvwList;
+        private CtrlBaseTreeList<Recipient> m_lvwList;
         private SimpleButton m_cmdDelete;
         private SimpleButton m_cmdCancel;
         private SimpleButton m_cmdNext;
@@ -58,7 +52,7 @@ namespace PELDEBEX.Client.Email.Action
 
         private frmBulkEmailState m_frmState = frmBulkEmailState.SelectRecipients;
         private DevExpress.XtraTreeList.TreeList m_lvwRecipientDetails;
-        private EmailBulk m_bulkEmail;
+        private BulkEmailInfo m_bulkEmail;
         private bool m_hasEmailRecipients;
         private DataTable m_dtContact;
 
@@ -71,7 +65,7 @@ namespace PELDEBEX.Client.Email.Action
         #endregion
 
         #region Properties
-        public EmailBulk BulkEmail
+        public BulkEmailInfo BulkEmail
         {
             get { return m_bulkEmail; }
         }
@@ -100,7 +94,7 @@ namespace PELDEBEX.Client.Email.Action
         #region Private Methods
         private void InitControls()
         {
-            if ((m_bulkEmailType == BulkMailType.SingleFreeForm) || (m_bulkEmailType == BulkMailType.Unknown))
+            if ((m_bulkEmailType == BulkMailType.None) || (m_bulkEmailType == BulkMailType.Unknown))
                 m_frmState = frmBulkEmailState.SelectProjectAndUnknownRecipients;
             else
                 m_frmState = frmBulkEmailState.SelectRecipients;
@@ -268,7 +262,7 @@ namespace PELDEBEX.Client.Email.Action
             string tagDescription = "Form.Email.Action.frmBulkEmail.TagDescription.";
             if (bulkMailType == BulkMailType.Company)
                 tagDescription += "Company.";
-            else if (bulkMailType == BulkMailType.Contact)
+            else if (bulkMailType == BulkMailType.Cluster)
                 tagDescription += "Contact.";
 
             
@@ -277,7 +271,7 @@ namespace PELDEBEX.Client.Email.Action
             {
                 // FreeForm usage is reserved for the meta-field tags added below, so it is never
                 // offered as a standard tag.
-                if (bmTagUsageValue == BulkMailTagUsage.FreeForm)
+                if (bmTagUsageValue == BulkMailTagUsage.Attribute)
                 {
                     continue;
                 }
@@ -285,15 +279,15 @@ namespace PELDEBEX.Client.Email.Action
                 // are removed to build the language key), element 1 is the placeholder, and
                 // element 2 is a boolean default. A description with fewer than three parts throws
                 // here.
-                string[] tagNamesArr = Format.getDescription(bmTagUsageValue).Split(',');
+                string[] tagNamesArr = Format.GetDescription(bmTagUsageValue).Split(',');
                 string tagNameStr = tagNamesArr[0];
                 tagNameStr = tagNameStr.Replace(" ", string.Empty);
 				tagNameStr = LanguageService.GetString(tagDescription + tagNameStr);
                 // The category text must parse as a BulkMailType name, or Enum.Parse throws. Only
                 // tags whose category equals the requested type are kept.
-                BulkMailType tagType = (BulkMailType)Enum.Parse(typeof(BulkMailType), Format.getCategory(bmTagUsageValue));
+                BulkMailType tagType = (BulkMailType)Enum.Parse(typeof(BulkMailType), Format.GetCategory(bmTagUsageValue));
 
-                bool tagChecked = Convert.ToBoolean(Format.getDescription(bmTagUsageValue).Split(',')[2]);
+                bool tagChecked = Convert.ToBoolean(Format.GetDescription(bmTagUsageValue).Split(',')[2]);
 
                 if (tagType != bulkMailType)
                 {
@@ -301,11 +295,11 @@ namespace PELDEBEX.Client.Email.Action
                 }
                 BulkMailTag mailTag = new BulkMailTag(tagNameStr, tagNamesArr[1], tagChecked);
 
-                if (bulkMailType == BulkMailType.Contact)
-                    mailTag.Category = BulkMailTagCategory.PrincipleContact;
+                if (bulkMailType == BulkMailType.Cluster)
+                    mailTag.Category = BulkMailTagCategory.General;
 
                 if (bulkMailType == BulkMailType.Company)
-                    mailTag.Category = BulkMailTagCategory.PrincipleCompany;
+                    mailTag.Category = BulkMailTagCategory.Company;
 
                 mailTag.Usage = bmTagUsageValue;
 
@@ -315,19 +309,18 @@ namespace PELDEBEX.Client.Email.Action
                     checkeBoxWidth : maxWidth;
             }
 
-            if (bulkMailType == BulkMailType.Contact)
+            if (bulkMailType == BulkMailType.Cluster)
             {
                 // Contacts' Meta fields
                 IList<ContactMeta> lstContactMetas = ServerProvider.Server.ContactMetaDB.LoadAll();
                 foreach (ContactMeta contactMeta in lstContactMetas)
                 {
-                    // Spaces in the description become "%%" so the placeholder contains no spaces.
-                    // For example, a contact meta field "Birth Date" gives "[Birth%%DateC1]".
-                    // Contacts use the C1 suffix and companies use C2.
-                    string tagName = string.Format("[{0}C1]", contactMeta.Description.Replace(" ", "%%"));
+                    // Spaces in the description become "_" so the placeholder contains no spaces,
+                    // as BulkWorker names custom-field tags: "Birth Date" gives "{{Birth_Date}}".
+                    string tagName = string.Format("{{{{{0}}}}}", contactMeta.Description.Replace(" ", "_"));
                     BulkMailTag mailTag = new BulkMailTag(contactMeta.Description, tagName, false);
-                    mailTag.Category = BulkMailTagCategory.PrincipleContact;
-                    mailTag.Usage = BulkMailTagUsage.FreeForm;
+                    mailTag.Category = BulkMailTagCategory.General;
+                    mailTag.Usage = BulkMailTagUsage.Attribute;
                     int checkeBoxWidth;
                     AddTagCheckbox(contactMeta.Description, false, mailTag, ref tagNamesY, out checkeBoxWidth);
                     maxWidth = checkeBoxWidth > maxWidth ?
@@ -341,10 +334,10 @@ namespace PELDEBEX.Client.Email.Action
                 IList<CompanyMeta> lstCompanyMetas = ServerProvider.Server.CompanyMetaDB.LoadAll();
                 foreach (CompanyMeta companyMeta in lstCompanyMetas)
                 {
-                    string tagName = string.Format("[{0}C2]", companyMeta.Description.Replace(" ", "%%"));
+                    string tagName = string.Format("{{{{{0}}}}}", companyMeta.Description.Replace(" ", "_"));
                     BulkMailTag mailTag = new BulkMailTag(companyMeta.Description, tagName, false);
-                    mailTag.Category = BulkMailTagCategory.PrincipleCompany;
-                    mailTag.Usage = BulkMailTagUsage.FreeForm;
+                    mailTag.Category = BulkMailTagCategory.Company;
+                    mailTag.Usage = BulkMailTagUsage.Attribute;
                     int checkeBoxWidth;
                     AddTagCheckbox(companyMeta.Description, false, mailTag, ref tagNamesY, out checkeBoxWidth);
                     maxWidth = checkeBoxWidth > maxWidth ?
@@ -439,7 +432,7 @@ namespace PELDEBEX.Client.Email.Action
         /// A lazily built list of the entities behind the listed recipients. Like BulkRecipients,
         /// it rebuilds when m_deletedRecepient is set and then clears that flag.
         /// </summary>
-        public IList<EntityBase> Entities
+        public IList<Entity> Entities
         {
             // if deleted, need refresh.
 	        get
@@ -447,7 +440,7 @@ namespace PELDEBEX.Client.Email.Action
 	            if (m_entities == null || m_deletedRecepient)
 	            {
 	                IList<Recipient> recipients = m_lvwList.FindAllArgs();
-	                m_entities = new List<EntityBase>();
+	                m_entities = new List<Entity>();
 
 	                foreach (Recipient recip in recipients)
 	                {
@@ -475,7 +468,7 @@ namespace PELDEBEX.Client.Email.Action
             }
         }
 
-        public ctrlBaseTreeList<Recipient> TreeList
+        public CtrlBaseTreeList<Recipient> TreeList
         {
             get { return m_lvwList; }
         }
@@ -619,7 +612,7 @@ namespace PELDEBEX.Client.Email.Action
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(frmBulkEmail));
-            this.m_lvwList = new PELDEBEX.Library.BaseTreeList.ctrlBaseTreeList<PELDEBEX.Client.Email.Action.Recipient>();
+            this.m_lvwList = new PELDEBEX.Library.BaseTreeList.CtrlBaseTreeList<PELDEBEX.Client.Email.Action.Recipient>();
             this.m_lblInfo = new DevExpress.XtraEditors.LabelControl();
             this.m_lblInfo2 = new DevExpress.XtraEditors.LabelControl();
             this.m_lblInfo3 = new DevExpress.XtraEditors.LabelControl();
@@ -830,13 +823,13 @@ namespace PELDEBEX.Client.Email.Action
             m_cmdBack.Click += new EventHandler(m_cmdBack_Click);
 
             #region Subscribe language change event
-            LanguageService.OnLanguageChanged += LanguageService_OnLanguageChanged;
+            LanguageService.LanguageChanged += LanguageService_OnLanguageChanged;
             #endregion
         }
 
         /// <summary>
         /// Shows and enables the controls for the current state. Entering FillDetails also builds a
-        /// fresh EmailBulk and detail table each time, so tag choices changed after Back are picked
+        /// fresh BulkEmailInfo and detail table each time, so tag choices changed after Back are picked
         /// up.
         /// </summary>
         private void SetControlsState()
@@ -874,8 +867,8 @@ namespace PELDEBEX.Client.Email.Action
                 // The label defaults to the name of the first selected project in the business
                 // panel, but only while the label box is still empty, so text the user typed is
                 // kept when going back.
-                arg = Actions.PerformAction("Main.BusinessPanel.Modules.ctrlBusinessPanel",
-                                    "Main.BusinessPanel.SupportedKeys.GetSelectedItems",
+                arg = Actions.PerformAction("Main.BusinessPanel.SupportedKeys.GetSelectedItems",
+                                    "Main.BusinessPanel.Modules.ctrlBusinessPanel",
                                     this, null);
 		        IEntityItem[] item = (arg as ParameterEventArgs<IEntityItem[]>).Value;
 
@@ -929,11 +922,11 @@ namespace PELDEBEX.Client.Email.Action
 
                 m_lblTagsInfo.Visible = true;
                 m_lblTagsInfo2.Visible = true;
-                m_bulkEmail = new EmailBulk();
-                IList<EntityBase> entities = Entities;
+                m_bulkEmail = new BulkEmailInfo();
+                IList<Entity> entities = Entities;
                 // SelectedTags is copied so the worker gets its own list. The worker's table feeds
                 // the editable grid, and its recipients go into the batch.
-                Worker worker = new Worker(new List<BulkMailTag>(SelectedTags));
+                BulkWorker worker = new BulkWorker(new List<BulkMailTag>(SelectedTags));
                 IList<BulkRecipient> bulkRecipients = worker.Run(entities, true, false, this);
                 m_dtContact = worker.Data;
                 m_bulkEmail.AddRecipients(bulkRecipients);
@@ -1000,7 +993,7 @@ namespace PELDEBEX.Client.Email.Action
             if(disposing)
             {
                 #region Unsubscribe language change event
-                LanguageService.OnLanguageChanged -= LanguageService_OnLanguageChanged;
+                LanguageService.LanguageChanged -= LanguageService_OnLanguageChanged;
                 #endregion
 
                 if (components != null) 
@@ -1099,9 +1092,9 @@ namespace PELDEBEX.Client.Email.Action
         {
             // The free-form and unknown types never enter FillDetails and have no detail table, so
             // the batch is rebuilt from the confirmed list only, without tag values.
-            if (m_bulkEmailType == BulkMailType.SingleFreeForm || m_bulkEmailType == BulkMailType.Unknown)
+            if (m_bulkEmailType == BulkMailType.None || m_bulkEmailType == BulkMailType.Unknown)
             {
-                m_bulkEmail = new EmailBulk();
+                m_bulkEmail = new BulkEmailInfo();
                 m_bulkEmail.AddRecipients(BulkRecipients);
             }
             else
@@ -1134,7 +1127,7 @@ namespace PELDEBEX.Client.Email.Action
                     {
                         BulkMailTag srcTagLocal = srcTag;
                         
-                        if (srcTagLocal.Usage == BulkMailTagUsage.Name)
+                        if (srcTagLocal.Usage == BulkMailTagUsage.FullName)
                         {
                             foreach (BulkMailTag dstTag in m_bulkEmail.BulkRecipients[rowNO].Tags)
                             {
@@ -1187,7 +1180,7 @@ namespace PELDEBEX.Client.Email.Action
 
         private string GetTagDescription(Enum tag)
         {
-            return Format.getDescription(tag).Split(',')[0];
+            return Format.GetDescription(tag).Split(',')[0];
         }
 
         private void m_cmdCancel_Click(object sender, EventArgs e)
@@ -1198,7 +1191,7 @@ namespace PELDEBEX.Client.Email.Action
 
         private bool m_deletedRecepient = false;
         private List<BulkRecipient> m_bulkRecipients;
-        private List<EntityBase> m_entities;
+        private List<Entity> m_entities;
 
         /// <summary>
         /// The flag is set before the removal so that the cached recipient and entity lists are

@@ -8,7 +8,7 @@ using System.Resources;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using PELDEBEX.Client.Language;
-using PELDEBEX.Library.CommonLibrary;
+using PELDEBEX.Utils.Common;
 using PELDEBEX.ServerCluster.Email;
 
 #endregion
@@ -122,8 +122,8 @@ namespace PELDEBEX.Client.Email.Action
             string description = "Form.Email.Action.frmBulkEmail.TagDescription.";
             // "First Name, x" in category "Contact" becomes the key
             // "...TagDescription.Contact.FirstName".
-            string name = Format.getDescription(tag).Split(',')[0].Trim().Replace(" ", "");
-            description = description + Format.getCategory(tag) + ".";
+            string name = Format.GetDescription(tag).Split(',')[0].Trim().Replace(" ", "");
+            description = description + Format.GetCategory(tag) + ".";
             description += name;
             description = LanguageService.GetString(description);
             return description;
@@ -133,7 +133,7 @@ namespace PELDEBEX.Client.Email.Action
         {
             Closing += frmBulkTags_Closing;
             Move += frmBulkTags_Move;
-            LanguageService.OnLanguageChanged += LanguageService_OnLanguageChanged;
+            LanguageService.LanguageChanged += LanguageService_OnLanguageChanged;
         }
 
         public void CloseForm()
@@ -150,7 +150,7 @@ namespace PELDEBEX.Client.Email.Action
 	 {
 	     if (disposing)
 	     {
-		 LanguageService.OnLanguageChanged -= LanguageService_OnLanguageChanged;
+		 LanguageService.LanguageChanged -= LanguageService_OnLanguageChanged;
 		 if (components != null)
 		 {
 		     components.Dispose();

@@ -5,7 +5,7 @@ using System.Data;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using PELDEBEX.Client.Language;
-using PELDEBEX.Library.CommonLibrary;
+using PELDEBEX.Utils.Common;
 using PELDEBEX.Library.FormLibrary;
 using PELDEBEX.ServerCluster.Email;
 
@@ -18,7 +18,7 @@ namespace PELDEBEX.Client.Email.Action
         private DataGrid m_gridContact;
         private SimpleButton m_cmdOK;
         private SimpleButton m_cmdCancel;
-        private readonly EmailBulk m_emailBulk;
+        private readonly BulkEmailInfo m_emailBulk;
         private DataTable m_dtContact;
         private System.ComponentModel.Container components = null;
 
@@ -26,7 +26,7 @@ namespace PELDEBEX.Client.Email.Action
         /// The position of each row in the grid must match the position of its recipient in
         /// BulkRecipients, because CopyData pairs them by index.
         /// </summary>
-        public frmRecipientGrid(EmailBulk bulkEmail)
+        public frmRecipientGrid(BulkEmailInfo bulkEmail)
         {
 	        m_emailBulk = bulkEmail;
 
@@ -40,14 +40,14 @@ namespace PELDEBEX.Client.Email.Action
 
         private static string GetTagDescription(Enum tag)
         {
-            return Format.getDescription(tag).Split(',')[0];
+            return Format.GetDescription(tag).Split(',')[0];
         }
 
         private void InitEvents()
         {
             m_cmdOK.Click += m_cmdOK_Click;
             m_cmdCancel.Click += m_cmdCancel_Click;
-            LanguageService.OnLanguageChanged += LanguageService_OnLanguageChanged;
+            LanguageService.LanguageChanged += LanguageService_OnLanguageChanged;
         }
 
         #endregion
@@ -95,12 +95,12 @@ namespace PELDEBEX.Client.Email.Action
                     }
                 }
 
-                // A NickName tag sets the display name here, but the FirstName/LastName step below
+                // A FullName tag sets the display name here, but the FirstName/LastName step below
                 // overwrites it whenever the recipient has both tags.
                 foreach (BulkMailTag tag in m_emailBulk.SelectedTags)
                 {
                     BulkMailTag copyTag = tag;
-                    if (copyTag.Usage == BulkMailTagUsage.NickName)
+                    if (copyTag.Usage == BulkMailTagUsage.FullName)
                     {
                         foreach (BulkMailTag t in m_emailBulk.BulkRecipients[i].Tags)
                         {
@@ -152,7 +152,7 @@ namespace PELDEBEX.Client.Email.Action
 	     if (disposing)
 	     {
 		 // Unhooking the service event stops it from calling ChangeUILanguage on a disposed form.
-		 LanguageService.OnLanguageChanged -= LanguageService_OnLanguageChanged;
+		 LanguageService.LanguageChanged -= LanguageService_OnLanguageChanged;
 		 if (components != null)
 		 {
 		     components.Dispose();
