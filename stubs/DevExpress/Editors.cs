@@ -56,7 +56,7 @@ namespace DevExpress.XtraEditors
             AutoSize = true;
         }
 
-        public new LabelAutoSizeMode AutoSizeMode
+        public LabelAutoSizeMode AutoSizeMode
         {
             get { return autoSizeMode; }
             set

@@ -46,6 +46,28 @@ namespace DevExpress.Utils
     }
 
     /// <summary>
+    /// Orders cell values: empty (null or DBNull) first, same-typed comparables by value, the rest
+    /// by their text.
+    /// </summary>
+    internal static class ValueComparison
+    {
+        public static int Compare(object a, object b)
+        {
+            var aNull = a == null || a == DBNull.Value;
+            var bNull = b == null || b == DBNull.Value;
+            if (aNull || bNull)
+            {
+                return aNull == bNull ? 0 : aNull ? -1 : 1;
+            }
+            if (a is string || a.GetType() != b.GetType() || !(a is IComparable))
+            {
+                return string.Compare(a.ToString(), b.ToString(), StringComparison.CurrentCulture);
+            }
+            return ((IComparable) a).CompareTo(b);
+        }
+    }
+
+    /// <summary>
     /// Writes a table of cells to an .xls file (one sheet); numbers become numeric cells.
     /// </summary>
     internal static class XlsWriter
