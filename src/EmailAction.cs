@@ -8,7 +8,6 @@ namespace PELDEBEX.Client.Email.Action
     using Microsoft.Extensions.Logging;
     using PELDEBEX.Client.Access.Cache.Shared;
     using PELDEBEX.Client.Access.Proxy;
-    using PELDEBEX.Client.Global;
     using PELDEBEX.Client.Framework;
     using PELDEBEX.Client.Framework.Attributes;
     using PELDEBEX.Client.Framework.Business;

@@ -19,7 +19,6 @@ namespace PELDEBEX.Client.Email.Action {
 	using PELDEBEX.Client.Framework;
 	using PELDEBEX.Client.Framework.Business;
 	using PELDEBEX.Client.Framework.Default.EventArgs;
-	using PELDEBEX.Client.Global;
 	using PELDEBEX.Client.Icon;
 	using PELDEBEX.Client.Language;
 	using PELDEBEX.Library.BaseTreeList;
