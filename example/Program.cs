@@ -58,14 +58,15 @@ namespace PELDEBEX.Example
         private sealed class HostForm : Form
         {
             private readonly InMemoryServer server;
-            private readonly ListBox entityList = new ListBox { Dock = DockStyle.Fill, SelectionMode = SelectionMode.MultiExtended };
-            private readonly ListBox emailList = new ListBox { Dock = DockStyle.Fill, SelectionMode = SelectionMode.MultiExtended };
+            private readonly ListBox entityList = new ListBox { Dock = DockStyle.Fill, SelectionMode = SelectionMode.MultiExtended, FormattingEnabled = true };
+            private readonly ListBox emailList = new ListBox { Dock = DockStyle.Fill, SelectionMode = SelectionMode.MultiExtended, FormattingEnabled = true };
 
             public HostForm(InMemoryServer server)
             {
                 this.server = server;
                 Text = "E-mail action module";
                 Size = new System.Drawing.Size(900, 560);
+                StartPosition = FormStartPosition.CenterScreen;
 
                 FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
                 AddButton(buttons, "Bulk e-mail", () => Perform(EmailActionModule, "BulkEmail", new MultiEntityArgs(SelectedEntities())));
@@ -81,14 +82,13 @@ namespace PELDEBEX.Example
                     new CreateOpportunityFromEmailArgs(SelectedEmails().Take(1).ToList(), SelectedEntities().FirstOrDefault())));
                 AddButton(buttons, "Bulk e-mail analysis", ShowAnalysis);
 
-                SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 360 };
+                SplitContainer split = new SplitContainer { Dock = DockStyle.Fill };
                 split.Panel1.Controls.Add(entityList);
                 split.Panel2.Controls.Add(emailList);
                 Controls.Add(split);
                 Controls.Add(buttons);
+                split.SplitterDistance = 300;
 
-                foreach (IEntityItem entity in server.ListEntities())
-                    entityList.Items.Add(entity);
                 entityList.Format += (sender, e) => e.Value = ((IEntityItem)e.ListItem).EntityType + ": " + ((IEntityItem)e.ListItem).Name;
                 entityList.SelectedIndexChanged += (sender, e) => BusinessPanelModule.Selection = SelectedEntities();
                 emailList.Format += (sender, e) =>
@@ -96,7 +96,7 @@ namespace PELDEBEX.Example
                     EmailUser email = (EmailUser)e.ListItem;
                     e.Value = string.Format("[{0}, {1}] {2} — {3} → {4}", email.ItemNewDirection, email.ItemNewIsKnown ? "known" : "unknown", email.Subject, email.From, email.To);
                 };
-                LoadEmails();
+                LoadLists();
             }
 
             private static void AddButton(FlowLayoutPanel panel, string text, System.Action action)
@@ -104,17 +104,41 @@ namespace PELDEBEX.Example
                 Button button = new Button { Text = text, AutoSize = true };
                 button.Click += (sender, e) =>
                 {
-                    action();
-                    ((HostForm)button.FindForm()).LoadEmails();
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("{0} failed: {1}", text, ex.Message);
+                    }
+                    ((HostForm)button.FindForm()).LoadLists();
                 };
                 panel.Controls.Add(button);
             }
 
-            private void LoadEmails()
+            /// <summary>
+            /// Reloads the lists after an action (it may have created a contact, or marked or
+            /// removed e-mails), keeping the selected e-mails selected.
+            /// </summary>
+            private void LoadLists()
             {
+                IList<IEntityItem> entities = server.ListEntities();
+                if (entities.Count != entityList.Items.Count)
+                {
+                    entityList.Items.Clear();
+                    foreach (IEntityItem entity in entities)
+                        entityList.Items.Add(entity);
+                }
+
+                HashSet<Guid> selected = new HashSet<Guid>(emailList.SelectedItems.Cast<EmailUser>().Select(e => e.Id));
                 emailList.Items.Clear();
                 foreach (EmailUser email in server.ListEmails())
+                {
                     emailList.Items.Add(email);
+                    if (selected.Contains(email.Id))
+                        emailList.SelectedItems.Add(email);
+                }
             }
 
             private IList<IEntityItem> SelectedEntities()
