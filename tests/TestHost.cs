@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -19,10 +20,30 @@ namespace PELDEBEX.Client.Email.Action.Tests
     {
         public static InMemoryServer Server { get; private set; }
 
+        /// <summary>
+        /// One UI thread runs every test: under Mono, background workers post their completion to
+        /// the first thread that used Windows Forms, so a thread per test would never get them.
+        /// </summary>
+        private static readonly BlockingCollection<System.Action> Work = StartUiThread();
+
+        private static BlockingCollection<System.Action> StartUiThread()
+        {
+            BlockingCollection<System.Action> work = new BlockingCollection<System.Action>();
+            Thread thread = new Thread(() =>
+            {
+                foreach (System.Action action in work.GetConsumingEnumerable())
+                    action();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
         public static void Run(System.Action body)
         {
             Exception failure = null;
-            Thread thread = new Thread(() =>
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            Work.Add(() =>
             {
                 try
                 {
@@ -45,10 +66,12 @@ namespace PELDEBEX.Client.Email.Action.Tests
                 {
                     failure = ex;
                 }
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            if (!thread.Join(TimeSpan.FromSeconds(90)))
+                finally
+                {
+                    done.Set();
+                }
+            });
+            if (!done.Wait(TimeSpan.FromSeconds(90)))
                 throw new TimeoutException("The test's UI thread did not finish.");
             if (failure != null)
                 ExceptionDispatchInfo.Capture(failure).Throw();

@@ -94,8 +94,9 @@ namespace PELDEBEX.Client.Shell
         }
 
         /// <summary>
-        /// Clears what tests look at: the shell log, raised events, recorded messages and every
-        /// queued or default answer of the dialogs.
+        /// Clears what tests look at: the shell log, raised events, recorded messages, what the
+        /// modules last received, the business panel's selection and every queued or default
+        /// answer of the dialogs.
         /// </summary>
         public static void ResetTestState()
         {
@@ -105,6 +106,13 @@ namespace PELDEBEX.Client.Shell
             FrmMessageBox.Reset();
             frmBulkType.ResetAnswers();
             LeadFormModule.ResetAnswers();
+            EmailEditorModule.LastRequest = null;
+            TaskModule.LastTask = null;
+            OpportunityModule.LastOpportunity = null;
+            LeadFormModule.LastArgs = null;
+            LeadFormModule.LastCreatedContactId = Guid.Empty;
+            ContactModule.LastSelection = null;
+            BusinessPanelModule.Selection = new List<IEntityItem>();
         }
     }
 
@@ -118,7 +126,7 @@ namespace PELDEBEX.Client.Shell
             RegisterHandlers();
         }
 
-        public static ComposeNewEmailEventArgs LastRequest { get; private set; }
+        public static ComposeNewEmailEventArgs LastRequest { get; internal set; }
 
         public override void RegisterHandlers()
         {
@@ -158,7 +166,7 @@ namespace PELDEBEX.Client.Shell
             RegisterHandlers();
         }
 
-        public static CreateTaskEventArgs LastTask { get; private set; }
+        public static CreateTaskEventArgs LastTask { get; internal set; }
 
         public override void RegisterHandlers()
         {
@@ -187,7 +195,7 @@ namespace PELDEBEX.Client.Shell
             RegisterHandlers();
         }
 
-        public static CreateOpportunityEventArgs LastOpportunity { get; private set; }
+        public static CreateOpportunityEventArgs LastOpportunity { get; internal set; }
 
         public override void RegisterHandlers()
         {
@@ -221,10 +229,10 @@ namespace PELDEBEX.Client.Shell
         }
 
         /// <summary>The last prefill values any lead form received.</summary>
-        public static PopulateFormArgs LastArgs { get; private set; }
+        public static PopulateFormArgs LastArgs { get; internal set; }
 
         /// <summary>The id of the last contact a lead form created.</summary>
-        public static Guid LastCreatedContactId { get; private set; }
+        public static Guid LastCreatedContactId { get; internal set; }
 
         public static void QueueAnswer(params DialogResult[] results)
         {
@@ -368,7 +376,7 @@ namespace PELDEBEX.Client.Shell
             RegisterHandlers();
         }
 
-        public static SelectItemsArgs LastSelection { get; private set; }
+        public static SelectItemsArgs LastSelection { get; internal set; }
 
         public override void RegisterHandlers()
         {
