@@ -240,8 +240,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         /// </summary>
         public int RowCount => rows.Count;
 
-        public int DataRowCount => rows.Count;
-
         /// <summary>
         /// The column the rows are grouped by (the lowest GroupIndex), or null.
         /// </summary>

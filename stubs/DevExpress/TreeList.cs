@@ -1262,8 +1262,6 @@ namespace DevExpress.XtraTreeList.Nodes
         /// </summary>
         public void SetValue(object column, object value) => TreeList.SetNodeValue(this, column, value);
 
-        public string GetDisplayText(object column) => TreeList.GetNodeDisplayText(this, column);
-
         internal void SetExpanded(bool value) => expanded = value;
     }
 

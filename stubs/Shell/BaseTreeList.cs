@@ -173,12 +173,6 @@ namespace PELDEBEX.Library.BaseTreeList
         public IList<T> FindAllArgs() => GetNodeList().Select(GetArgs).Where(a => a != null).ToList();
 
         /// <summary>
-        /// The argument with this UID, or the default.
-        /// </summary>
-        public T FindArgs(string uid) =>
-            uid != null && rowsByUid.TryGetValue(uid, out var row) ? argsByRow[row] : default(T);
-
-        /// <summary>
         /// The argument shown by a node, or the default.
         /// </summary>
         public T GetArgs(TreeListNode node) =>

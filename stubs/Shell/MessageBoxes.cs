@@ -84,11 +84,6 @@ namespace PELDEBEX.Library.FormLibrary
             }
         }
 
-        public static int PendingAnswers
-        {
-            get { lock (Answers) return Answers.Count; }
-        }
-
         /// <summary>Every message so far, oldest first.</summary>
         public static IList<ShownMessage> Messages
         {
@@ -202,11 +197,6 @@ namespace PELDEBEX.Library.FormLibrary
         public static void QueueAnswer(DialogResult result, bool applyToAll = false)
         {
             lock (Answers) Answers.Enqueue(new KeyValuePair<DialogResult, bool>(result, applyToAll));
-        }
-
-        public static int PendingAnswers
-        {
-            get { lock (Answers) return Answers.Count; }
         }
 
         public static IList<ShownMessage> Messages
