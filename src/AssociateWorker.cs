@@ -490,14 +490,14 @@ namespace PELDEBEX.Client.Email.Action
         {
             account = null;
 
-            // Incoming or two-way mail uses the sender. Outgoing mail uses the first entry of To,
-            // split on ';', ',' or space.
+            // Incoming or two-way mail uses the sender. Outgoing mail uses the first non-empty entry
+            // of To, split on ';', ',' or space; an empty To gives no address.
             if (item.ItemDirection == ItemDirection.Both || item.ItemDirection == ItemDirection.Inbound)
                 account = item.Email.From;
 
             else
             {
-                string[] to = item.Email.To.Split(';', ',', ' ');
+                string[] to = item.Email.To.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (to.Length != 0)
                     account = to[0];
                 else
@@ -564,7 +564,7 @@ namespace PELDEBEX.Client.Email.Action
 
             else
             {
-                string[] to = item.Email.To.Split(';', ',', ' ');
+                string[] to = item.Email.To.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (to.Length != 0)
                     account = to[0];
             }
@@ -590,7 +590,7 @@ namespace PELDEBEX.Client.Email.Action
                     name = item.Email.ToName;
                 else
                 {
-                    string[] to = item.Email.To.Split(';', ',', ' ');
+                    string[] to = item.Email.To.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (to.Length != 0)
                         name = to[0];
                 }
@@ -708,7 +708,7 @@ namespace PELDEBEX.Client.Email.Action
 
             else
             {
-                string[] to = item.Email.To.Split(';', ',', ' ');
+                string[] to = item.Email.To.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (to.Length != 0)
                     replyTo = to[0];
             }

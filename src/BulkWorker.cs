@@ -235,9 +235,9 @@ namespace PELDEBEX.Client.Email.Action
                         bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.CompanyTelephone, BulkMailType.Company, companyPhone));
                     }
 
-                    // Only the fax label is turned into an extra company tag, and it is stored
-                    // under the office-telephone usage.
-                    if (phoneNumber.Label == "fax")
+                    // Only the office label is turned into an extra company tag, stored under the
+                    // office-telephone usage.
+                    if (phoneNumber.Label == "office")
                     {
                         bulkRecipient.Tags.Add(BulkWorker.BuildBulkMailTag(BulkMailTagUsage.CompanyOfficeTelephone, BulkMailType.Company, companyPhone));
                     }

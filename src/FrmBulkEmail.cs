@@ -52,7 +52,7 @@ namespace PELDEBEX.Client.Email.Action {
 		private DevExpress.XtraTreeList.TreeList m_lvwRecipientDetails;
 		private DataTable dataTable_buildMail;
 		private IList<IEntityItem> args;
-		private IList<CheckEdit> checkEdits;
+		private IList<CheckEdit> checkEdits = new List<CheckEdit>();
 		private XtraScrollableControl checkEditCT;
 		private bool isListSelectDirty;
 		private List<BulkRecipient> bulkRecipients;
@@ -148,8 +148,8 @@ namespace PELDEBEX.Client.Email.Action {
         public IList<BulkMailTag> SelectedTags {
             get {
                 var result = new List<BulkMailTag>();
-                // The result is rebuilt on each read in check box order; checkEdits exists only
-                // after tabShowTags has run, which happens only when tags are enabled.
+                // The result is rebuilt on each read in check box order; checkEdits is filled only
+                // by tabShowTags, which runs only when tags are enabled, so it is empty otherwise.
                 for (var i = 0; i < checkEdits.Count; i++) {
                     var checkEdit = this.checkEdits[i];
                     if (checkEdit.Checked) {
@@ -384,9 +384,7 @@ namespace PELDEBEX.Client.Email.Action {
 			m_lvwRecipientDetails.OptionsMenu.EnableColumnMenu = false;
 			m_lvwRecipientDetails.OptionsMenu.EnableFooterMenu = false;
 			m_lvwRecipientDetails.OptionsSelection.EnableAppearanceFocusedCell = false;
-			// This sets single selection on the recipient list, not on the content grid created
-			// here.
-			this.TreeList.OptionsSelection.MultiSelect = false;
+			m_lvwRecipientDetails.OptionsSelection.MultiSelect = false;
 			m_lvwRecipientDetails.OptionsView.AutoCalcPreviewLineCount = true;
 			m_lvwRecipientDetails.OptionsView.EnableAppearanceEvenRow = true;
 			m_lvwRecipientDetails.OptionsView.EnableAppearanceOddRow = true;
@@ -429,8 +427,8 @@ namespace PELDEBEX.Client.Email.Action {
             // Cancel is the default, so closing the window any way other than the finishing step
             // reports Cancel.
             this.DialogResult = DialogResult.Cancel;
-            // Without tags, the tag panel is disabled and no check boxes exist, so this form must
-            // not reach the content page.
+            // Without tags, the tag panel is disabled and no check boxes exist, so the content page
+            // shows the recipients with no tag columns.
             if (!this.useTag) {
                 this.lbCheckRecipients.Enabled = false;
                 this.checkEditCT.Enabled = false;

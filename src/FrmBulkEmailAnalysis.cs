@@ -154,9 +154,8 @@ namespace PELDEBEX.Client.Email.Action {
       s.Points[2].Argument = LanguageService.GetString(PELDEBEX.Language.Mail.Target.Pending);
       s.Points[3].Argument = LanguageService.GetString(PELDEBEX.Language.Mail.Target.Undeliverable);
       s.Points[4].Argument = LanguageService.GetString(PELDEBEX.Language.Mail.Target.NoReponse);
-      // The title shows a total of zero until a load completes and replaces it with the real
-      // count.
-      m_Chart.Titles[0].Text = LanguageService.GetString(Caption.Action.TotalEmail, 0);
+      // The title keeps the total that the last load set, zero before any load.
+      m_Chart.Titles[0].Text = LanguageService.GetString(Caption.Action.TotalEmail, _totalEmail);
       _btnExport.Caption = LanguageService.GetString(PELDEBEX.Language.ActionPopup.Export);
     }
 
@@ -233,6 +232,12 @@ namespace PELDEBEX.Client.Email.Action {
     /// </summary>
     private void _bwC_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
       try {
+        // A failed load (its worker logged the error and cancelled) shows no figures, rather than
+        // those of an earlier load or a part of this one.
+        if (e.Cancelled) {
+          _nodes = null;
+          _drafted = _opened = _replied = _undeliverable = _noResponse = _totalEmail = 0;
+        }
         var s = m_Chart.Series[0];
         s.Points[0].Values = new double[] { _opened };
         s.Points[1].Values = new double[] { _replied };

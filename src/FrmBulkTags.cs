@@ -38,6 +38,13 @@ namespace PELDEBEX.Client.Email.Action
             {
                 ((Label)c).MouseDown -= DragControl_MouseDown;
             }
+            // The copies made by an earlier call are disposed, which also takes them off the
+            // panel; the template lblTag is kept.
+            for (int i = panelTags.Controls.Count - 1; i >= 0; i--)
+            {
+                if (panelTags.Controls[i] != lblTag)
+                    panelTags.Controls[i].Dispose();
+            }
 
             // Clearing also removes the designer label lblTag, which stays only as a style
             // template for the copies below.
@@ -52,6 +59,7 @@ namespace PELDEBEX.Client.Email.Action
                         new Label()
                         {
                             BackColor = lblTag.BackColor,
+                            Font = lblTag.Font,
                             Image = lblTag.Image,
                             ImageAlign = lblTag.ImageAlign,
                             AutoSize = lblTag.AutoSize,

@@ -58,7 +58,7 @@ namespace PELDEBEX.Client.Email.Action
 
         private IEntityItem[] m_loadArgs;
 
-        private IList<DevExpress.XtraEditors.CheckEdit> m_tagList;
+        private IList<DevExpress.XtraEditors.CheckEdit> m_tagList = new List<DevExpress.XtraEditors.CheckEdit>();
 	    private DevExpress.XtraEditors.XtraScrollableControl m_grpCheckBox;
 
         private readonly System.ComponentModel.Container components = null;
@@ -182,7 +182,7 @@ namespace PELDEBEX.Client.Email.Action
             m_lvwRecipientDetails.OptionsMenu.EnableColumnMenu = false;
             m_lvwRecipientDetails.OptionsMenu.EnableFooterMenu = false;
             m_lvwRecipientDetails.OptionsSelection.EnableAppearanceFocusedCell = false;
-            m_lvwList.OptionsSelection.MultiSelect = false;
+            m_lvwRecipientDetails.OptionsSelection.MultiSelect = false;
             m_lvwRecipientDetails.OptionsView.AutoCalcPreviewLineCount = true;
             m_lvwRecipientDetails.OptionsView.EnableAppearanceEvenRow = true;
             m_lvwRecipientDetails.OptionsView.EnableAppearanceOddRow = true;
@@ -233,8 +233,8 @@ namespace PELDEBEX.Client.Email.Action
             // Any way of closing the dialog other than a successful Finish reports Cancel.
             this.DialogResult = DialogResult.Cancel;
 
-            // Without tags the tag panel stays disabled and m_tagList is never created, so
-            // SelectedTags must not be read in that case.
+            // Without tags the tag panel stays disabled and m_tagList stays empty, so
+            // SelectedTags is empty in that case.
             if (!m_ifShowTag)
             {
                 m_lblInfo2.Enabled = false;

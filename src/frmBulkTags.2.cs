@@ -72,6 +72,7 @@ namespace PELDEBEX.Client.Email.Action
 		    Font myFont = new Font("Tahoma", 11, FontStyle.Bold);
 		    Graphics myGraphics = CreateGraphics();
 		    SizeF stringSize = myGraphics.MeasureString(text, myFont);
+		    myGraphics.Dispose();
 
 		    // Labels are at least 164 wide. Wider text gets a 30 px margin for the icon.
 		    float width = 164;

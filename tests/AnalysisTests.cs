@@ -158,6 +158,22 @@ namespace PELDEBEX.Client.Email.Action.Tests
             });
         }
 
+        /// <summary>A failed load shows no figures: neither the earlier node's nor a part of its own.</summary>
+        [Fact]
+        public void FailedLoadShowsNoFigures()
+        {
+            TestHost.Run(() =>
+            {
+                var form = Analyse(Newsletters);
+                TestHost.Server.BulkEmailItemDB = new NoBulkEmailRead(TestHost.Server);
+                Focus(form, "May Newsletter");
+
+                Assert.Equal(0, Field<GridView>(form, "m_grvMain").RowCount);
+                Assert.Equal(new double[5], ChartValues(form));
+                Assert.Equal("Caption.Action.TotalEmail 0", Title(form));
+            });
+        }
+
         [Theory]
         [InlineData("Customer News", "Partner News", SortOrder.Ascending, -1)]
         [InlineData("Partner News", "Customer News", SortOrder.Ascending, 1)]
@@ -204,6 +220,21 @@ namespace PELDEBEX.Client.Email.Action.Tests
             public IList<BulkEmailSent> LoadAllBulkEmailSent(Guid bulkEmailId) => new List<BulkEmailSent> { sent };
 
             public BulkEmailLong Read(Guid bulkEmailId) => inner.Read(bulkEmailId);
+        }
+
+        /// <summary>The server's bulk e-mails, whose Read fails after their sent e-mails were counted.</summary>
+        private sealed class NoBulkEmailRead : IBulkEmailItemDB
+        {
+            private readonly IBulkEmailItemDB inner;
+
+            public NoBulkEmailRead(IBulkEmailItemDB inner) => this.inner = inner;
+
+            public IList<BulkEmailLong> LoadAllByCategoryId(Guid categoryId, bool withSubCategories) =>
+                inner.LoadAllByCategoryId(categoryId, withSubCategories);
+
+            public IList<BulkEmailSent> LoadAllBulkEmailSent(Guid bulkEmailId) => inner.LoadAllBulkEmailSent(bulkEmailId);
+
+            public BulkEmailLong Read(Guid bulkEmailId) => throw new InvalidOperationException("The server did not answer.");
         }
 
         /// <summary>Performs the action as the shell does and waits for the figures.</summary>

@@ -126,14 +126,14 @@ namespace PELDEBEX.Client.Email.Action.Tests
         /// <summary>
         /// The tag page lists the fields BulkWorker fills for the mailing and the custom fields, the
         /// default ones checked; checking them all gives a grid column per tag whose cells are filled
-        /// wherever the recipient has the field.
+        /// wherever the recipient has the field (the company's office telephone from its office number).
         /// </summary>
         [Theory]
         [InlineData(false, "{{FirstName}} {{LastName}} {{Title}} {{MiddleName}} {{JobTitle}} {{Telephone}} {{OfficeTelephone}} {{MobileTelephone}} {{FaxTelephone}} {{OtherTelephone}} {{Address}} {{OfficeAddress}} {{OtherAddress}} {{Birth_Date}} {{Member_Level}}",
             "{{FirstName}} {{LastName}}", "{{FaxTelephone}} {{OtherTelephone}}", "{{Birth_Date}}=1985-03-14")]
         [InlineData(true, "{{CompanyName}} {{CompanyTelephone}} {{CompanyOfficeTelephone}} {{CompanyAddress}} {{Founded_Year}} {{Key_Account}}",
-            "{{CompanyName}}", "", "{{Key_Account}}=Yes")]
-        public void TagsAreListedByMailingType(bool company, string listed, string defaults, string emptyCells, string customCell)
+            "{{CompanyName}}", "", "{{Key_Account}}=Yes|{{CompanyOfficeTelephone}}=+49 40 555 1000")]
+        public void TagsAreListedByMailingType(bool company, string listed, string defaults, string emptyCells, string cells)
         {
             Run(() =>
             {
@@ -150,8 +150,8 @@ namespace PELDEBEX.Client.Email.Action.Tests
                     var row = Grid(form).Nodes.Single();
                     foreach (string name in listed.Split(' '))
                         Assert.True(emptyCells.Split(' ').Contains(name) == string.IsNullOrEmpty(row.GetValue(name) as string), name);
-                    string[] custom = customCell.Split('=');
-                    Assert.Equal(custom[1], row.GetValue(custom[0]));
+                    foreach (string[] cell in cells.Split('|').Select(c => c.Split('=')))
+                        Assert.Equal(cell[1], row.GetValue(cell[0]));
                     Click(form, "close1");
                 });
                 Bulk(company ? Nordwind : Anna);
@@ -253,6 +253,30 @@ namespace PELDEBEX.Client.Email.Action.Tests
                 Assert.All(PELDEBEXMessageBox.Messages, m => Assert.Equal(MessageBoxButtons.YesNo, m.Buttons));
                 Assert.Equal("ResourceStringConstant.MailContentInComplete", PELDEBEXMessageBox.Messages[0].Text);
                 Assert.Single(EmailEditorModule.LastRequest.BulkEmailInfo.BulkRecipients);
+            });
+        }
+
+        [Fact]
+        public void FormWithoutTagsFinishesFromTheContentPageWithNoTags()
+        {
+            Run(() =>
+            {
+                using (FrmBulkEmail form = new FrmBulkEmail(false, BulkMailType.Company))
+                {
+                    form.InitRecipientList(new List<IEntityItem> { Nordwind });
+                    TestHost.When<FrmBulkEmail>(f =>
+                    {
+                        Click(f, "revise");
+                        Assert.True(Grid(f).Visible);
+                        Click(f, "revise");
+                    });
+                    DialogResult result = form.ShowDialog();
+                    TestHost.Check();
+
+                    Assert.Equal(DialogResult.OK, result);
+                    Assert.Empty(form.BulkEmailInfo.SelectedTags);
+                    Assert.Equal("info@nordwind.example", form.BulkEmailInfo.BulkRecipients.Single().EmailAddress);
+                }
             });
         }
 

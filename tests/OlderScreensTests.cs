@@ -99,6 +99,27 @@ namespace PELDEBEX.Client.Email.Action.Tests
             });
         }
 
+        [Fact]
+        public void WizardWithoutTagsFinishesFromTheDetailPageWithNoTags()
+        {
+            TestHost.Run(() =>
+            {
+                using (frmBulkEmail form = new frmBulkEmail(false, BulkMailType.Cluster))
+                {
+                    form.InitRecipientList(new[] { Anna });
+                    DialogResult result = Drive(form, f =>
+                    {
+                        Click(f, "m_cmdNext");
+                        Click(f, "m_cmdNext");
+                    });
+
+                    Assert.Equal(DialogResult.OK, result);
+                    Assert.Empty(form.BulkEmail.SelectedTags);
+                    Assert.Equal("anna.berg@nordwind.example", form.BulkEmail.BulkRecipients.Single().EmailAddress);
+                }
+            });
+        }
+
         [Theory]
         [InlineData(BulkMailType.None)]
         [InlineData(BulkMailType.Unknown)]
