@@ -42,9 +42,9 @@ namespace PELDEBEX.Client.Email.Action {
 		private LabelControl lbCheckRecipients;
 		private LabelControl lbTagCheck;
 		private TextEdit cbSelect;
-		private SimpleButton sendMail;
+		private SimpleButton delete;
 		private SimpleButton close1;
-		private SimpleButton revise;
+		private SimpleButton next;
 		private SimpleButton addRecipients;
 		private LabelControl lbTagEdit;
 		private LabelControl lbFinalConfirm;
@@ -319,7 +319,7 @@ namespace PELDEBEX.Client.Email.Action {
                     | AnchorStyles.Left | AnchorStyles.Right;
 			m_lvwRecipientDetails.Appearance.Empty.BackColor = System.Drawing.Color.White;
 			m_lvwRecipientDetails.Appearance.Empty.Options.UseBackColor = true;
-			m_lvwRecipientDetails.Appearance.EvenRow.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(231)), ((System.Byte)(242)), ((System.Byte)(254)));
+			m_lvwRecipientDetails.Appearance.EvenRow.BackColor = System.Drawing.Color.FromArgb(231, 242, 254);
 			m_lvwRecipientDetails.Appearance.EvenRow.ForeColor = System.Drawing.Color.Black;
 			m_lvwRecipientDetails.Appearance.EvenRow.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.EvenRow.Options.UseForeColor = true;
@@ -331,51 +331,51 @@ namespace PELDEBEX.Client.Email.Action {
 			m_lvwRecipientDetails.Appearance.FocusedRow.ForeColor = System.Drawing.Color.White;
 			m_lvwRecipientDetails.Appearance.FocusedRow.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.FocusedRow.Options.UseForeColor = true;
-			m_lvwRecipientDetails.Appearance.FooterPanel.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(221)), ((System.Byte)(236)), ((System.Byte)(254)));
-			m_lvwRecipientDetails.Appearance.FooterPanel.BackColor2 = System.Drawing.Color.FromArgb(((System.Byte)(132)), ((System.Byte)(171)), ((System.Byte)(228)));
-			m_lvwRecipientDetails.Appearance.FooterPanel.BorderColor = System.Drawing.Color.FromArgb(((System.Byte)(221)), ((System.Byte)(236)), ((System.Byte)(254)));
+			m_lvwRecipientDetails.Appearance.FooterPanel.BackColor = System.Drawing.Color.FromArgb(221, 236, 254);
+			m_lvwRecipientDetails.Appearance.FooterPanel.BackColor2 = System.Drawing.Color.FromArgb(132, 171, 228);
+			m_lvwRecipientDetails.Appearance.FooterPanel.BorderColor = System.Drawing.Color.FromArgb(221, 236, 254);
 			m_lvwRecipientDetails.Appearance.FooterPanel.ForeColor = System.Drawing.Color.Black;
 			m_lvwRecipientDetails.Appearance.FooterPanel.GradientMode = System.Drawing.Drawing2D.LinearGradientMode.Vertical;
 			m_lvwRecipientDetails.Appearance.FooterPanel.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.FooterPanel.Options.UseBorderColor = true;
 			m_lvwRecipientDetails.Appearance.FooterPanel.Options.UseForeColor = true;
-			m_lvwRecipientDetails.Appearance.GroupButton.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(193)), ((System.Byte)(216)), ((System.Byte)(247)));
-			m_lvwRecipientDetails.Appearance.GroupButton.BorderColor = System.Drawing.Color.FromArgb(((System.Byte)(193)), ((System.Byte)(216)), ((System.Byte)(247)));
+			m_lvwRecipientDetails.Appearance.GroupButton.BackColor = System.Drawing.Color.FromArgb(193, 216, 247);
+			m_lvwRecipientDetails.Appearance.GroupButton.BorderColor = System.Drawing.Color.FromArgb(193, 216, 247);
 			m_lvwRecipientDetails.Appearance.GroupButton.ForeColor = System.Drawing.Color.Black;
 			m_lvwRecipientDetails.Appearance.GroupButton.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.GroupButton.Options.UseBorderColor = true;
 			m_lvwRecipientDetails.Appearance.GroupButton.Options.UseForeColor = true;
-			m_lvwRecipientDetails.Appearance.GroupFooter.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(193)), ((System.Byte)(216)), ((System.Byte)(247)));
-			m_lvwRecipientDetails.Appearance.GroupFooter.BorderColor = System.Drawing.Color.FromArgb(((System.Byte)(193)), ((System.Byte)(216)), ((System.Byte)(247)));
+			m_lvwRecipientDetails.Appearance.GroupFooter.BackColor = System.Drawing.Color.FromArgb(193, 216, 247);
+			m_lvwRecipientDetails.Appearance.GroupFooter.BorderColor = System.Drawing.Color.FromArgb(193, 216, 247);
 			m_lvwRecipientDetails.Appearance.GroupFooter.ForeColor = System.Drawing.Color.Black;
 			m_lvwRecipientDetails.Appearance.GroupFooter.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.GroupFooter.Options.UseBorderColor = true;
 			m_lvwRecipientDetails.Appearance.GroupFooter.Options.UseForeColor = true;
-			m_lvwRecipientDetails.Appearance.HideSelectionRow.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(106)), ((System.Byte)(153)), ((System.Byte)(228)));
-			m_lvwRecipientDetails.Appearance.HideSelectionRow.ForeColor = System.Drawing.Color.FromArgb(((System.Byte)(208)), ((System.Byte)(224)), ((System.Byte)(251)));
+			m_lvwRecipientDetails.Appearance.HideSelectionRow.BackColor = System.Drawing.Color.FromArgb(106, 153, 228);
+			m_lvwRecipientDetails.Appearance.HideSelectionRow.ForeColor = System.Drawing.Color.FromArgb(208, 224, 251);
 			m_lvwRecipientDetails.Appearance.HideSelectionRow.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.HideSelectionRow.Options.UseForeColor = true;
-			m_lvwRecipientDetails.Appearance.HorzLine.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(99)), ((System.Byte)(127)), ((System.Byte)(196)));
+			m_lvwRecipientDetails.Appearance.HorzLine.BackColor = System.Drawing.Color.FromArgb(99, 127, 196);
 			m_lvwRecipientDetails.Appearance.HorzLine.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.OddRow.BackColor = System.Drawing.Color.White;
 			m_lvwRecipientDetails.Appearance.OddRow.ForeColor = System.Drawing.Color.Black;
 			m_lvwRecipientDetails.Appearance.OddRow.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.OddRow.Options.UseForeColor = true;
-			m_lvwRecipientDetails.Appearance.Preview.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(249)), ((System.Byte)(252)), ((System.Byte)(255)));
-			m_lvwRecipientDetails.Appearance.Preview.ForeColor = System.Drawing.Color.FromArgb(((System.Byte)(88)), ((System.Byte)(129)), ((System.Byte)(185)));
+			m_lvwRecipientDetails.Appearance.Preview.BackColor = System.Drawing.Color.FromArgb(249, 252, 255);
+			m_lvwRecipientDetails.Appearance.Preview.ForeColor = System.Drawing.Color.FromArgb(88, 129, 185);
 			m_lvwRecipientDetails.Appearance.Preview.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.Preview.Options.UseForeColor = true;
 			m_lvwRecipientDetails.Appearance.Row.BackColor = System.Drawing.Color.White;
 			m_lvwRecipientDetails.Appearance.Row.ForeColor = System.Drawing.Color.Black;
 			m_lvwRecipientDetails.Appearance.Row.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.Row.Options.UseForeColor = true;
-			m_lvwRecipientDetails.Appearance.SelectedRow.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(69)), ((System.Byte)(126)), ((System.Byte)(217)));
+			m_lvwRecipientDetails.Appearance.SelectedRow.BackColor = System.Drawing.Color.FromArgb(69, 126, 217);
 			m_lvwRecipientDetails.Appearance.SelectedRow.ForeColor = System.Drawing.Color.White;
 			m_lvwRecipientDetails.Appearance.SelectedRow.Options.UseBackColor = true;
 			m_lvwRecipientDetails.Appearance.SelectedRow.Options.UseForeColor = true;
-			m_lvwRecipientDetails.Appearance.TreeLine.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(59)), ((System.Byte)(97)), ((System.Byte)(156)));
+			m_lvwRecipientDetails.Appearance.TreeLine.BackColor = System.Drawing.Color.FromArgb(59, 97, 156);
 			m_lvwRecipientDetails.Appearance.TreeLine.Options.UseBackColor = true;
-			m_lvwRecipientDetails.Appearance.VertLine.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(99)), ((System.Byte)(127)), ((System.Byte)(196)));
+			m_lvwRecipientDetails.Appearance.VertLine.BackColor = System.Drawing.Color.FromArgb(99, 127, 196);
 			m_lvwRecipientDetails.Appearance.VertLine.Options.UseBackColor = true;
 			m_lvwRecipientDetails.OptionsNavigation.AutoMoveRowFocus = true;
 			m_lvwRecipientDetails.OptionsBehavior.Editable = true;
@@ -420,8 +420,8 @@ namespace PELDEBEX.Client.Email.Action {
 			// The form grows by the button height plus 10 so the extra button, placed 15 pixels
 			// above Close, fits; with Close at y 464 and height 26 it lands at y 423.
 			System.Drawing.Size containerSize = this.Size;
-			this.Size = new System.Drawing.Size(containerSize.Width, containerSize.Height + sendMail.Size.Height + 10);
-			sendMail.Location = new Point(this.close1.Location.X, this.close1.Location.Y - 15 - sendMail.Size.Height);
+			this.Size = new System.Drawing.Size(containerSize.Width, containerSize.Height + delete.Size.Height + 10);
+			delete.Location = new Point(this.close1.Location.X, this.close1.Location.Y - 15 - delete.Size.Height);
 			this.TreeList.EnableKeyEvents = true;
             formRefresh();
             // Cancel is the default, so closing the window any way other than the finishing step
@@ -587,11 +587,11 @@ namespace PELDEBEX.Client.Email.Action {
 
         private void InitAssisting() {
 			this.addRecipients.Click += addRecipients_Click;
-			this.sendMail.Click += delete_Click;
+			this.delete.Click += delete_Click;
 			this.close1.Click += cancel_Click;
 			TreeList.KeyDelete += TreeList_KeyDelete;
 			TreeList.AsyncSelectionChanged += TreeList_AsyncSelectionChanged;
-			revise.Click += revise_Click;
+			next.Click += next_Click;
 			LanguageService.LanguageChanged += LanguageChanged;
 		}
 
@@ -599,8 +599,8 @@ namespace PELDEBEX.Client.Email.Action {
 			// Each mode sets the visibility of every control it uses, so switching modes never
 			// leaves controls from another page showing.
 			if (tabActionType == FormMode.SetRecipients) {
-				this.sendMail.Enabled = TreeList.SelectionArgs.Count != 0;
-				this.revise.Enabled = this.TreeList.Nodes.Count != 0;
+				this.delete.Enabled = TreeList.SelectionArgs.Count != 0;
+				this.next.Enabled = this.TreeList.Nodes.Count != 0;
 				this.Text = string.Format(LanguageService.GetString(ResourceStringConstant.ADD_RECIPIENTS)
 					,this.TreeList.Nodes.Count);
                 this.addRecipients.Visible = true;
@@ -612,22 +612,22 @@ namespace PELDEBEX.Client.Email.Action {
 				// rebuilds it from fresh data.
 				this.m_lvwRecipientDetails.ClearNodes();
                 this.m_lvwRecipientDetails.Columns.Clear();
-				sendMail.Visible = true;
+				delete.Visible = true;
 				this.TreeList.Visible = true;
 				this.checkEditCT.Visible = true;
 				this.lbSelect.Visible = true;
 				this.lbCheckRecipients.Visible = true;
-				this.revise.Visible = true;
-				this.revise.Text = LanguageService.GetString(ResourceStringConstant.ADD_RECIPIENTS);
-				this.sendMail.Enabled = TreeList.SelectionArgs.Count != 0;
+				this.next.Visible = true;
+				this.next.Text = LanguageService.GetString(ResourceStringConstant.ADD_RECIPIENTS);
+				this.delete.Enabled = TreeList.SelectionArgs.Count != 0;
 
 				this.cbSelect.Visible = true;
                 this.lbTagCheck.Visible = true;
 
-				var params1 = ((ParameterEventArgs<IList<IEntityItem>>)Actions.PerformAction(
+				var selectorItems = ((ParameterEventArgs<IList<IEntityItem>>)Actions.PerformAction(
 					ActionKeyConstant.GetSelectorValue, ActionKeyConstant.GetSelectorValue, this, null)).Value;
-				if (params1 != null) {
-					var entity = params1.FirstOrDefault(x => x.EntityType == EntityType.None);
+				if (selectorItems != null) {
+					var entity = selectorItems.FirstOrDefault(x => x.EntityType == EntityType.None);
 					// The selector's first item with no entity type fills the label only when the
 					// box is still empty, so text the user typed is kept.
 					if (string.IsNullOrEmpty(this.cbSelect.Text) && entity != null) {
@@ -635,11 +635,11 @@ namespace PELDEBEX.Client.Email.Action {
 					}
 				}
 			} else if (tabActionType == FormMode.SetMails) {
-				this.sendMail.Visible = true;
-                this.revise.Visible = true;
-				this.revise.Text = LanguageService.GetString(ResourceStringConstant.PREVIOUS_PAGE);
-				this.sendMail.Enabled = TreeList.SelectionArgs.Count != 0;
-				this.revise.Enabled = this.TreeList.Nodes.Count != 0;
+				this.delete.Visible = true;
+                this.next.Visible = true;
+				this.next.Text = LanguageService.GetString(ResourceStringConstant.PREVIOUS_PAGE);
+				this.delete.Enabled = TreeList.SelectionArgs.Count != 0;
+				this.next.Enabled = this.TreeList.Nodes.Count != 0;
 				this.Text = string.Format(LanguageService.GetString(ResourceStringConstant.ADD_RECIPIENTS)
 					, this.TreeList.Nodes.Count);
 				// On the list page the recipient list moves to the left edge and takes the full
@@ -659,19 +659,19 @@ namespace PELDEBEX.Client.Email.Action {
 				this.cbSelect.Visible = false;
 				this.lbTagCheck.Visible = false;
 			} else if (tabActionType == FormMode.SetContent) {
-				this.sendMail.Visible = false;
+				this.delete.Visible = false;
                 this.TreeList.Visible = false;
                 this.checkEditCT.Visible = false;
 				this.lbSelect.Visible = false;
 				this.lbCheckRecipients.Visible = false;
 				this.cbSelect.Visible = false;
 				this.lbTagCheck.Visible = false;
-				this.revise.Visible = true;
-                this.revise.Text = LanguageService.GetString(ResourceStringConstant.PREVIOUS_PAGE);
+				this.next.Visible = true;
+                this.next.Text = LanguageService.GetString(ResourceStringConstant.PREVIOUS_PAGE);
 				this.addRecipients.Enabled = true;
 				this.lbTagEdit.Visible = true;
 				this.lbFinalConfirm.Visible = true;
-				this.sendMail.Enabled = TreeList.SelectionArgs.Count != 0;
+				this.delete.Enabled = TreeList.SelectionArgs.Count != 0;
 
 				// Entering the content page runs BulkWorker again, so edits made in the grid
 				// earlier are replaced by freshly built values.
@@ -742,7 +742,7 @@ namespace PELDEBEX.Client.Email.Action {
 			return;
 		}
 
-		private void revise_Click(object sender, EventArgs e) {
+		private void next_Click(object sender, EventArgs e) {
 			// The button moves forward: from recipients to content, and from the list page or the
 			// content page it saves and closes with OK.
 			switch (tabActionType)
@@ -923,8 +923,8 @@ namespace PELDEBEX.Client.Email.Action {
 			// placeholder.
 			this.Text = string.Format(LanguageService.GetString(ResourceStringConstant.ADD_RECIPIENTS)
 				, this.TreeList.Nodes.Count);
-			this.sendMail.Text = LanguageService.GetString(ResourceStringConstant.Delete);
-			this.revise.Text = LanguageService.GetString(ResourceStringConstant.ADD_RECIPIENTS);
+			this.delete.Text = LanguageService.GetString(ResourceStringConstant.Delete);
+			this.next.Text = LanguageService.GetString(ResourceStringConstant.ADD_RECIPIENTS);
 			this.close1.Text = LanguageService.GetString(ResourceStringConstant.Close);
 			this.addRecipients.Text = LanguageService.GetString(ResourceStringConstant.AddRecipients);
 			this.lbSelect.Text = LanguageService.GetString(ResourceStringConstant.SELECT_IDENTITY);
@@ -941,9 +941,9 @@ namespace PELDEBEX.Client.Email.Action {
 			this.lbCheckRecipients = new DevExpress.XtraEditors.LabelControl();
 			this.lbTagCheck = new DevExpress.XtraEditors.LabelControl();
 			this.cbSelect = new DevExpress.XtraEditors.TextEdit();
-			this.sendMail = new DevExpress.XtraEditors.SimpleButton();
+			this.delete = new DevExpress.XtraEditors.SimpleButton();
 			this.close1 = new DevExpress.XtraEditors.SimpleButton();
-			this.revise = new DevExpress.XtraEditors.SimpleButton();
+			this.next = new DevExpress.XtraEditors.SimpleButton();
 			this.checkEditCT = new DevExpress.XtraEditors.XtraScrollableControl();
 			((System.ComponentModel.ISupportInitialize)(this.TreeList)).BeginInit();
 			this.SuspendLayout();
@@ -1073,14 +1073,14 @@ namespace PELDEBEX.Client.Email.Action {
 			this.cbSelect.Size = new System.Drawing.Size(161, 13);
 			this.cbSelect.TabIndex = 0;
 			// 
-			// sendMail
+			// delete
 			// 
-			this.sendMail.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-			this.sendMail.Location = new System.Drawing.Point(383, 464);
-			this.sendMail.Name = "sendMail";
-			this.sendMail.Size = new System.Drawing.Size(75, 26);
-			this.sendMail.TabIndex = 4;
-			this.sendMail.Text = "點此新增";
+			this.delete.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+			this.delete.Location = new System.Drawing.Point(383, 464);
+			this.delete.Name = "delete";
+			this.delete.Size = new System.Drawing.Size(75, 26);
+			this.delete.TabIndex = 4;
+			this.delete.Text = "點此新增";
 			// 
 			// close1
 			// 
@@ -1092,14 +1092,14 @@ namespace PELDEBEX.Client.Email.Action {
 			this.close1.TabIndex = 6;
 			this.close1.Text = "關閉";
 			// 
-			// revise
+			// next
 			// 
-			this.revise.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-			this.revise.Location = new System.Drawing.Point(464, 464);
-			this.revise.Name = "revise";
-			this.revise.Size = new System.Drawing.Size(75, 26);
-			this.revise.TabIndex = 5;
-			this.revise.Text = "修改郵件";
+			this.next.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+			this.next.Location = new System.Drawing.Point(464, 464);
+			this.next.Name = "next";
+			this.next.Size = new System.Drawing.Size(75, 26);
+			this.next.TabIndex = 5;
+			this.next.Text = "修改郵件";
 			// 
 			// checkEditCT
 			// 
@@ -1116,10 +1116,10 @@ namespace PELDEBEX.Client.Email.Action {
 			this.ClientSize = new System.Drawing.Size(632, 502);
 			this.Controls.Add(this.checkEditCT);
 			this.Controls.Add(this.TreeList);
-			this.Controls.Add(this.revise);
+			this.Controls.Add(this.next);
 			this.Controls.Add(this.close1);
 			this.Controls.Add(this.lbSelect);
-			this.Controls.Add(this.sendMail);
+			this.Controls.Add(this.delete);
 			this.Controls.Add(this.lbCheckRecipients);
 			this.Controls.Add(this.lbTagCheck);
 			this.Controls.Add(this.cbSelect);

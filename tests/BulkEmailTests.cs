@@ -54,16 +54,16 @@ namespace PELDEBEX.Client.Email.Action.Tests
                     Assert.Equal(new[] { "Anna Berg" }, form.TreeList.FindAllArgs().Select(r => r.Name));
                     Box(form, "{{Member_Level}}").Checked = true;
                     Field<TextEdit>(form, "cbSelect").Text = "Spring News";
-                    Click(form, "revise");
+                    Click(form, "next");
                     Assert.Equal("Gold", Grid(form).Nodes.Single().GetValue("{{Member_Level}}"));
                     Click(form, "addRecipients");
                     Assert.True(form.TreeList.Visible);
                     Assert.True(Box(form, "{{Member_Level}}").Checked);
                     Assert.Equal("Spring News", Field<TextEdit>(form, "cbSelect").Text);
-                    Click(form, "revise");
+                    Click(form, "next");
                     Assert.True(Grid(form).Columns["{{FirstName}}"].OptionsColumn.AllowEdit);
                     Grid(form).Nodes.Single().SetValue("{{FirstName}}", "Annie");
-                    Click(form, "revise");
+                    Click(form, "next");
                 });
                 Bulk(Anna, Sara);
                 TestHost.Check();
@@ -98,8 +98,8 @@ namespace PELDEBEX.Client.Email.Action.Tests
             {
                 TestHost.When<FrmBulkEmail>(form =>
                 {
-                    Click(form, "revise");
-                    Click(form, "revise");
+                    Click(form, "next");
+                    Click(form, "next");
                 });
                 Bulk(Nordwind, BlueHarbor);
                 TestHost.Check();
@@ -146,7 +146,7 @@ namespace PELDEBEX.Client.Email.Action.Tests
                     Assert.Equal(defaults, string.Join(" ", boxes.Where(b => b.Checked).Select(b => ((BulkMailTag)b.Tag).Name)));
                     foreach (CheckEdit box in boxes)
                         box.Checked = true;
-                    Click(form, "revise");
+                    Click(form, "next");
                     var row = Grid(form).Nodes.Single();
                     foreach (string name in listed.Split(' '))
                         Assert.True(emptyCells.Split(' ').Contains(name) == string.IsNullOrEmpty(row.GetValue(name) as string), name);
@@ -170,19 +170,19 @@ namespace PELDEBEX.Client.Email.Action.Tests
                 frmBulkType.QueueAnswer(DialogResult.OK, BulkMailType.Cluster);
                 TestHost.When<FrmBulkEmail>(form =>
                 {
-                    Assert.False(Field<SimpleButton>(form, "sendMail").Enabled);
+                    Assert.False(Field<SimpleButton>(form, "delete").Enabled);
                     form.TreeList.SelectArgs(form.TreeList.FindAllArgs().Where(r => r.Name == "Anna Berg"));
-                    Assert.True(Field<SimpleButton>(form, "sendMail").Enabled);
+                    Assert.True(Field<SimpleButton>(form, "delete").Enabled);
                     if (byKey)
                         typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form.TreeList, new object[] { new KeyEventArgs(Keys.Delete) });
                     else
-                        Click(form, "sendMail");
+                        Click(form, "delete");
                     Assert.Equal(new[] { "Tom Keller" }, form.TreeList.FindAllArgs().Select(r => r.Name));
                     Assert.Equal(1, form.TreeList.Nodes.Count);
-                    Assert.False(Field<SimpleButton>(form, "sendMail").Enabled);
-                    Click(form, "revise");
+                    Assert.False(Field<SimpleButton>(form, "delete").Enabled);
+                    Click(form, "next");
                     Assert.Equal("Tom", Grid(form).Nodes.Single().GetValue("{{FirstName}}"));
-                    Click(form, "revise");
+                    Click(form, "next");
                 });
                 Bulk(Anna, Tom);
                 TestHost.Check();
@@ -208,10 +208,10 @@ namespace PELDEBEX.Client.Email.Action.Tests
                 {
                     foreach (string name in toggled.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                         Box(form, name).Checked = !Box(form, name).Checked;
-                    Click(form, "revise");
+                    Click(form, "next");
                     foreach (string[] edit in edits.Split(' ').Select(e => e.Split('=')))
                         Grid(form).Nodes.Single().SetValue(edit[0], edit[1]);
-                    Click(form, "revise");
+                    Click(form, "next");
                 });
                 Bulk(Anna);
                 TestHost.Check();
@@ -237,13 +237,13 @@ namespace PELDEBEX.Client.Email.Action.Tests
                 TestHost.When<FrmBulkEmail>(form =>
                 {
                     Box(form, "{{FaxTelephone}}").Checked = true;
-                    Click(form, "revise");
+                    Click(form, "next");
                     PELDEBEXMessageBox.QueueAnswer(DialogResult.No);
-                    Click(form, "revise");
+                    Click(form, "next");
                     Assert.True(form.Visible);
                     Assert.True(Grid(form).Visible);
                     PELDEBEXMessageBox.QueueAnswer(DialogResult.Yes);
-                    Click(form, "revise");
+                    Click(form, "next");
                 });
                 Bulk(Anna);
                 TestHost.Check();
@@ -266,9 +266,9 @@ namespace PELDEBEX.Client.Email.Action.Tests
                     form.InitRecipientList(new List<IEntityItem> { Nordwind });
                     TestHost.When<FrmBulkEmail>(f =>
                     {
-                        Click(f, "revise");
+                        Click(f, "next");
                         Assert.True(Grid(f).Visible);
-                        Click(f, "revise");
+                        Click(f, "next");
                     });
                     DialogResult result = form.ShowDialog();
                     TestHost.Check();
@@ -290,7 +290,7 @@ namespace PELDEBEX.Client.Email.Action.Tests
                     Assert.False(Field<XtraScrollableControl>(form, "checkEditCT").Visible);
                     Assert.False(Grid(form).Visible);
                     Assert.Equal(new[] { "Harbor Expansion" }, form.TreeList.FindAllArgs().Select(r => r.Name));
-                    Click(form, "revise");
+                    Click(form, "next");
                 });
                 Bulk(Harbor);
                 TestHost.Check();
