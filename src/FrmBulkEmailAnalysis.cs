@@ -181,7 +181,7 @@ namespace PELDEBEX.Client.Email.Action {
         // These fields are written on the worker thread and read in the completion handler on the
         // UI thread. Both workers share them, which is why a start is allowed only when neither
         // worker is busy.
-        _drafted = result.Sum(x => x.Pending);
+        _pending = result.Sum(x => x.Pending);
         _opened = result.Sum(x => x.Readed);
         _replied = result.Sum(x => x.Replied);
         _undeliverable = result.Sum(x => x.Failed);
@@ -191,7 +191,7 @@ namespace PELDEBEX.Client.Email.Action {
         // Blog campaigns are grouped under the category named by their EntityId, and all others
         // under the focused category's name.
         var rows = result.Select(email => new EmailStatsRow(){ Label = email.Label, Pending = email.Pending, Opened = email.Readed, Replied = email.Replied, Undeliverable = email.Failed, NoResponse = email.UnResponsived, Category = email.EntityType == EntityType.Blog ? CategoryDB.CategoryFromCategoryId(email.EntityId).Name : categoryName });
-        _nodes = new List<EmailStatsRow>(rows);
+        _rows = new List<EmailStatsRow>(rows);
       } catch (Exception ex) {
         _logger.LogError(ex, PELDEBEX.Language.Error.CSSFailure);
         e.Cancel = true;
@@ -201,7 +201,7 @@ namespace PELDEBEX.Client.Email.Action {
     private void _bwE_DoWork(object sender, DoWorkEventArgs e) {
       try {
         var result = ServerProvider.Server.BulkEmailItemDB.LoadAllBulkEmailSent((Guid)e.Argument);
-        _drafted = result.Count(x => x.IsPending);
+        _pending = result.Count(x => x.IsPending);
         _opened = result.Count(x => x.IsRead);
         _replied = result.Count(x => x.IsReply);
         // An email counts as undeliverable only when it was not sent out and is neither pending,
@@ -218,7 +218,7 @@ namespace PELDEBEX.Client.Email.Action {
         // Each sent email becomes one row whose status columns hold 0 or 1, so the grid's group
         // sums count emails per status.
         var rows = result.Select(email => new EmailStatsRow { Label = bulkEmail.Label, Pending = email.IsPending ? 1 : 0, Opened = email.IsRead ? 1 : 0, Replied = email.IsReply ? 1 : 0, Undeliverable = !email.IsSendOut && !email.IsPending && !email.IsRead && !email.IsReply ? 1 : 0, NoResponse = email.IsSendOut && !email.IsRead && !email.IsReply ? 1 : 0, Category = categoryName });
-        _nodes = new List<EmailStatsRow>(rows);
+        _rows = new List<EmailStatsRow>(rows);
       } catch (Exception ex) {
         _logger.LogError(ex, PELDEBEX.Language.Error.CSSFailure);
         e.Cancel = true;
@@ -235,18 +235,18 @@ namespace PELDEBEX.Client.Email.Action {
         // A failed load (its worker logged the error and cancelled) shows no figures, rather than
         // those of an earlier load or a part of this one.
         if (e.Cancelled) {
-          _nodes = null;
-          _drafted = _opened = _replied = _undeliverable = _noResponse = _totalEmail = 0;
+          _rows = null;
+          _pending = _opened = _replied = _undeliverable = _noResponse = _totalEmail = 0;
         }
         var s = m_Chart.Series[0];
         s.Points[0].Values = new double[] { _opened };
         s.Points[1].Values = new double[] { _replied };
-        s.Points[2].Values = new double[] { _drafted };
+        s.Points[2].Values = new double[] { _pending };
         s.Points[3].Values = new double[] { _undeliverable };
         s.Points[4].Values = new double[] { _noResponse };
         m_Chart.RefreshData();
         m_Chart.Titles[0].Text = LanguageService.GetString(Caption.Action.TotalEmail, _totalEmail);
-        m_gdMain.DataSource = _nodes;
+        m_gdMain.DataSource = _rows;
         m_grvMain.ExpandAllGroups();
       } catch (Exception ex) {
         _logger.LogError(ex, PELDEBEX.Language.Error.CSSFailure);
@@ -604,13 +604,13 @@ namespace PELDEBEX.Client.Email.Action {
       public string Label { get; set; }
     }
 
-    private int _drafted;
+    private int _pending;
     private int _opened;
     private int _replied;
     private int _undeliverable;
     private int _noResponse;
     private int _totalEmail;
-    private IEnumerable<EmailStatsRow> _nodes;
+    private IEnumerable<EmailStatsRow> _rows;
 
     private IContainer components;
     private SplitContainerControl m_splMain;
