@@ -44,9 +44,9 @@ namespace PELDEBEX.Client.Email.Action
         /// Set by the multi-association dialog when the user chooses to apply the same answer to
         /// all remaining e-mails. From then on, that dialog is not shown again.
         /// </summary>
-        private bool noneOption;
+        private bool applyToAll;
         /// <summary>
-        /// The last answer from the multi-association dialog. When noneOption is set, this answer
+        /// The last answer from the multi-association dialog. When applyToAll is set, this answer
         /// is reused for every later e-mail.
         /// </summary>
         private DialogResult answer;
@@ -111,9 +111,9 @@ namespace PELDEBEX.Client.Email.Action
             // Guid.Empty means no contact has been populated yet.
             this.contactId = Guid.Empty;
 
-            this.noneOption = false;
+            this.applyToAll = false;
             this.counter = 0;
-            // Starts as No, so the noneOption check in AssociateEntity blocks nothing until the
+            // Starts as No, so the applyToAll check in AssociateEntity blocks nothing until the
             // user has answered the dialog.
             this.answer = DialogResult.No;
         }
@@ -280,7 +280,7 @@ namespace PELDEBEX.Client.Email.Action
         {
             // Once the user has applied a non-Yes answer to all remaining e-mails, each later
             // e-mail is skipped without asking again.
-            if (this.noneOption && this.answer != DialogResult.Yes)
+            if (this.applyToAll && this.answer != DialogResult.Yes)
                 return false;
 
             List<ItemRelation> itemRelationList = new List<ItemRelation>();
@@ -380,7 +380,7 @@ namespace PELDEBEX.Client.Email.Action
             {
                 // Stays true only if every relation is already stored. The list always holds at
                 // least one relation.
-                bool flag = true;
+                bool allStored = true;
                 try
                 {
                     m_logger.LogDebug("the method contains of ItemRelationDB goes here");
@@ -388,7 +388,7 @@ namespace PELDEBEX.Client.Email.Action
                     {
                         if (!ServerProvider.Server.ItemRelationDB.Contains(relation.LeftType, relation.LeftId, relation.RightType, relation.RightId, relation.Direction))
                         {
-                            flag = false;
+                            allStored = false;
                             break;
                         }
                     }
@@ -400,18 +400,18 @@ namespace PELDEBEX.Client.Email.Action
                     return false;
                 }
 
-                if (flag)
+                if (allStored)
                 {
                     PELDEBEXMessageBox.Show(LanguageService.GetString(LanguageService.EmailAction.MessageBoxText.EmailHasBeenAlreadyAssociated, LanguageService.GetString(LanguageService.EmailAction.MessageBoxText.AssociationEntity).ToLower(), item.Email.Subject, PELDEBEX.Library.ClientLibrary.Entity.GetEntityName(entity.EntityType, true, false), entity.Name), LanguageService.GetString(LanguageService.EmailAction.MessageBoxTitle.Associate), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     return false;
                 }
 
                 // The question is asked only while more requested e-mails remain and no "apply to
-                // all" answer has been given. Its answer, together with noneOption, governs the
+                // all" answer has been given. Its answer, together with applyToAll, governs the
                 // later e-mails through the check at the top.
-                if (!this.noneOption && this.counter > 0)
+                if (!this.applyToAll && this.counter > 0)
                 {
-                    this.answer = FrmMessageBox.Show(LanguageService.GetString(LanguageService.EmailAction.MessageBoxText.QuestionEmailAlreadyAssociated, LanguageService.GetString(LanguageService.EmailAction.MessageBoxText.AssociationEntity).ToLower(), item.Email.Subject, PELDEBEX.Library.ClientLibrary.Entity.GetEntityName(entity.EntityType, true, false).ToLower(), entity.Name), LanguageService.GetString(LanguageService.EmailAction.MessageBoxTitle.AssociateMultiAssociation), MessageBoxButtons.YesNo, MessageBoxIcon.Question, counter - 1, ref this.noneOption);
+                    this.answer = FrmMessageBox.Show(LanguageService.GetString(LanguageService.EmailAction.MessageBoxText.QuestionEmailAlreadyAssociated, LanguageService.GetString(LanguageService.EmailAction.MessageBoxText.AssociationEntity).ToLower(), item.Email.Subject, PELDEBEX.Library.ClientLibrary.Entity.GetEntityName(entity.EntityType, true, false).ToLower(), entity.Name), LanguageService.GetString(LanguageService.EmailAction.MessageBoxTitle.AssociateMultiAssociation), MessageBoxButtons.YesNo, MessageBoxIcon.Question, counter - 1, ref this.applyToAll);
                     if (this.answer != DialogResult.Yes)
                         return false;
                 }
