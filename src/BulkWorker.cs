@@ -346,7 +346,7 @@ namespace PELDEBEX.Client.Email.Action
                             // to load, the rows are numbered 1 and 3.
                             row["SN"] = index + 1;
                             // Every new row starts with status 0.
-                            row["Status"] = (int) 0;
+                            row["Status"] = 0;
                             // Columns are matched to recipient tags by Name; a selected tag with
                             // no matching recipient tag leaves the cell as DBNull, which the
                             // column allows. When several tags share a name, such as a default
@@ -377,7 +377,7 @@ namespace PELDEBEX.Client.Email.Action
                             DataRow row = m_bulkRecipients.NewRow();
 
                             row["SN"] = index + 1;
-                            row["Status"] = (int) 0;
+                            row["Status"] = 0;
                             foreach (PELDEBEX.ServerCluster.Email.BulkMailTag bulkMailTag in m_tags)
                             {
                                 foreach (PELDEBEX.ServerCluster.Email.BulkMailTag bulkMailTag2 in bulkRecipient.Tags)
