@@ -269,7 +269,7 @@ namespace PELDEBEX.Client.Email.Action
 
             foreach (BulkMailTagUsage bmTagUsageValue in bulkMailTagUsageValues)
             {
-                // FreeForm usage is reserved for the meta-field tags added below, so it is never
+                // Attribute usage is reserved for the meta-field tags added below, so it is never
                 // offered as a standard tag.
                 if (bmTagUsageValue == BulkMailTagUsage.Attribute)
                 {
@@ -814,7 +814,7 @@ namespace PELDEBEX.Client.Email.Action
      
         private void InitEvents()
         {
-            m_cmdNext.Click += new EventHandler(m_cmdOK_Click);
+            m_cmdNext.Click += new EventHandler(m_cmdNext_Click);
             m_cmdCancel.Click += new EventHandler(m_cmdCancel_Click);
             m_cmdDelete.Click += new EventHandler(m_cmdDelete_Click);
 
@@ -836,8 +836,8 @@ namespace PELDEBEX.Client.Email.Action
         {
             if (m_frmState == frmBulkEmailState.SelectRecipients)
             {
-                m_cmdDelete.Enabled = (m_lvwList.SelectionArgs.Count == 0) ? false : true;
-                m_cmdNext.Enabled = (m_lvwList.Nodes.Count != 0) ? true : false;
+                m_cmdDelete.Enabled = m_lvwList.SelectionArgs.Count != 0;
+                m_cmdNext.Enabled = m_lvwList.Nodes.Count != 0;
                 
                 this.Text = string.Format(LanguageService.GetString("Form.Email.Action.frmBulkEmail.Title"), m_lvwList.Nodes.Count);
 
@@ -884,8 +884,8 @@ namespace PELDEBEX.Client.Email.Action
                 m_cmdDelete.Visible = true;
                 m_cmdNext.Visible = true;
                 m_cmdNext.Text = LanguageService.GetString("Common.Button.Finish");
-                m_cmdDelete.Enabled = (m_lvwList.SelectionArgs.Count == 0) ? false : true;
-                m_cmdNext.Enabled = (m_lvwList.Nodes.Count != 0) ? true : false;
+                m_cmdDelete.Enabled = m_lvwList.SelectionArgs.Count != 0;
+                m_cmdNext.Enabled = m_lvwList.Nodes.Count != 0;
                 
                 this.Text = string.Format(LanguageService.GetString("Form.Email.Action.frmBulkEmail.Title"), m_lvwList.Nodes.Count); 
                 
@@ -1018,7 +1018,7 @@ namespace PELDEBEX.Client.Email.Action
         /// advances to another page. The other states close the dialog with OK, and FillDetails
         /// does so only after verification.
         /// </summary>
-        private void m_cmdOK_Click(object sender, EventArgs e)
+        private void m_cmdNext_Click(object sender, EventArgs e)
         {
             switch (m_frmState)
             {
@@ -1109,14 +1109,12 @@ namespace PELDEBEX.Client.Email.Action
                     // Step1. Copy Value.
                     foreach (BulkMailTag srcTag in m_bulkEmail.SelectedTags)
                     {
-                        BulkMailTag srcTagLocal = srcTag;
                         foreach( BulkMailTag dstTag in m_bulkEmail.BulkRecipients[rowNO].Tags)
                         {
-                            BulkMailTag dstTagLocal = dstTag;
-                            if(srcTagLocal.Name == dstTagLocal.Name )
+                            if(srcTag.Name == dstTag.Name )
                             {
-                                string value = curRow[srcTagLocal.Name] as string;
-                                dstTagLocal.Value = value;
+                                string value = curRow[srcTag.Name] as string;
+                                dstTag.Value = value;
                                 break;
                             }
                         }
@@ -1125,16 +1123,14 @@ namespace PELDEBEX.Client.Email.Action
                     // Step2. Set the "[Name]" tag value in the receivername need by KDNREG
                     foreach (BulkMailTag srcTag in m_bulkEmail.SelectedTags)
                     {
-                        BulkMailTag srcTagLocal = srcTag;
                         
-                        if (srcTagLocal.Usage == BulkMailTagUsage.FullName)
+                        if (srcTag.Usage == BulkMailTagUsage.FullName)
                         {
                             foreach (BulkMailTag dstTag in m_bulkEmail.BulkRecipients[rowNO].Tags)
                             {
-                                BulkMailTag dstTagLocal = dstTag;
-                                if(srcTagLocal.Name == dstTagLocal.Name )
+                                if(srcTag.Name == dstTag.Name )
                                 {
-                                    string value = curRow[srcTagLocal.Name] as string;
+                                    string value = curRow[srcTag.Name] as string;
                                     m_bulkEmail.BulkRecipients[rowNO].ReceiverName = value;
                                     break;
                                 }
@@ -1148,20 +1144,18 @@ namespace PELDEBEX.Client.Email.Action
 
                     foreach (BulkMailTag dstTag in m_bulkEmail.BulkRecipients[rowNO].Tags)
                     {
-                        BulkMailTag dstTagLocal = dstTag;
-                        if (dstTagLocal.Usage == BulkMailTagUsage.FirstName)
+                        if (dstTag.Usage == BulkMailTagUsage.FirstName)
                         {
-                            firstName = dstTagLocal;
+                            firstName = dstTag;
                             break;
                         }
                     }
 
                     foreach (BulkMailTag dstTag in m_bulkEmail.BulkRecipients[rowNO].Tags)
                     {
-                        BulkMailTag dstTagLocal = dstTag;
-                        if (dstTagLocal.Usage == BulkMailTagUsage.LastName)
+                        if (dstTag.Usage == BulkMailTagUsage.LastName)
                         {
-                            lastName = dstTagLocal;
+                            lastName = dstTag;
                             break;
                         }
                     }
@@ -1227,7 +1221,7 @@ namespace PELDEBEX.Client.Email.Action
         #region Enums
         /// <summary>
         /// SelectProjectAndUnknownRecipients is the single-step mode, used only for the
-        /// SingleFreeForm and Unknown mail types.
+        /// None and Unknown mail types.
         /// </summary>
         enum frmBulkEmailState
         {

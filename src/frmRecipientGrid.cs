@@ -80,16 +80,12 @@ namespace PELDEBEX.Client.Email.Action
                 DataRow dr = m_dtContact.Rows[i];
                 foreach (BulkMailTag tag in m_emailBulk.SelectedTags)
                 {
-                    BulkMailTag copyTag = tag;
-
                     foreach (BulkMailTag t in m_emailBulk.BulkRecipients[i].Tags)
                     {
-                        BulkMailTag itag = t;
-
-                        if (copyTag.Name == itag.Name)
+                        if (tag.Name == t.Name)
                         {
-                            string result = dr[copyTag.Name] as string;
-                            itag.Value = result;
+                            string result = dr[tag.Name] as string;
+                            t.Value = result;
                             break;
                         }
                     }
@@ -99,15 +95,13 @@ namespace PELDEBEX.Client.Email.Action
                 // overwrites it whenever the recipient has both tags.
                 foreach (BulkMailTag tag in m_emailBulk.SelectedTags)
                 {
-                    BulkMailTag copyTag = tag;
-                    if (copyTag.Usage == BulkMailTagUsage.FullName)
+                    if (tag.Usage == BulkMailTagUsage.FullName)
                     {
                         foreach (BulkMailTag t in m_emailBulk.BulkRecipients[i].Tags)
                         {
-                            BulkMailTag itag = t;
-                            if (copyTag.Name == itag.Name)
+                            if (tag.Name == t.Name)
                             {
-                                string result = dr[copyTag.Name] as string;
+                                string result = dr[tag.Name] as string;
                                 m_emailBulk.BulkRecipients[i].ReceiverName = result;
                                 break;
                             }
@@ -119,20 +113,18 @@ namespace PELDEBEX.Client.Email.Action
                 BulkMailTag lastTag = null;
 		 foreach (BulkMailTag tag in m_emailBulk.BulkRecipients[i].Tags)
                 {
-                    BulkMailTag ftag = tag;
-                    if (ftag.Usage == BulkMailTagUsage.FirstName)
+                    if (tag.Usage == BulkMailTagUsage.FirstName)
                     {
-                        firstTag = ftag;
+                        firstTag = tag;
                         break;
                     }
                 }
 
 		 foreach (BulkMailTag tag in m_emailBulk.BulkRecipients[i].Tags)
                 {
-                    BulkMailTag ftag = tag;
-                    if (ftag.Usage == BulkMailTagUsage.LastName)
+                    if (tag.Usage == BulkMailTagUsage.LastName)
                     {
-                        lastTag = ftag;
+                        lastTag = tag;
                         break;
                     }
                 }
@@ -233,11 +225,11 @@ namespace PELDEBEX.Client.Email.Action
 	     {
 		 string message = LanguageService.GetString("Form.Email.Action.frmRecipientGrid.m_cmdOK_Click.Message");
 		 string caption = LanguageService.GetString("Form.Email.Action.frmRecipientGrid.m_cmdOK_Click.Catpion");
-		 DialogResult result1 = PELDEBEXMessageBox.Show(this, message, caption,
+		 DialogResult answer = PELDEBEXMessageBox.Show(this, message, caption,
 		     MessageBoxButtons.YesNo, MessageBoxIcon.Question);
 		 // Answering No keeps the dialog open for editing. Answering Yes copies the data with the
 		 // empty values as they are.
-		 if (result1 == DialogResult.No)
+		 if (answer == DialogResult.No)
 		     return;
 	     }
 	     DialogResult = DialogResult.OK;
