@@ -41,7 +41,7 @@ namespace PELDEBEX.Client.Email.Action {
 		private LabelControl lbSelect;
 		private LabelControl lbCheckRecipients;
 		private LabelControl lbTagCheck;
-		private TextEdit cbSelect;
+		private TextEdit txtLabel;
 		private SimpleButton delete;
 		private SimpleButton close1;
 		private SimpleButton next;
@@ -492,7 +492,7 @@ namespace PELDEBEX.Client.Email.Action {
                     }
                     tag.Usage = itObj;
                     int nextWidth;
-                    tabADevTagCheckEdit(strName, value, tag, ref nextBottom,
+                    tabAddTagCheckEdit(strName, value, tag, ref nextBottom,
                             out nextWidth);
                     targetWidth = nextWidth > targetWidth ? nextWidth : targetWidth;
                 }
@@ -513,7 +513,7 @@ namespace PELDEBEX.Client.Email.Action {
                         Usage= BulkMailTagUsage.Attribute
                     };
                     int nextWidth;
-                    tabADevTagCheckEdit(item.Description, false, tag, ref nextBottom,
+                    tabAddTagCheckEdit(item.Description, false, tag, ref nextBottom,
                             out nextWidth);
                     targetWidth = nextWidth > targetWidth ? nextWidth : targetWidth;
                 }
@@ -531,7 +531,7 @@ namespace PELDEBEX.Client.Email.Action {
                         Usage = BulkMailTagUsage.Attribute
                     };
                     int nextWidth;
-                    tabADevTagCheckEdit(item.Description, false, tag, ref nextBottom,
+                    tabAddTagCheckEdit(item.Description, false, tag, ref nextBottom,
                             out nextWidth);
                     targetWidth = nextWidth > targetWidth ? nextWidth : targetWidth;
                 }
@@ -562,7 +562,7 @@ namespace PELDEBEX.Client.Email.Action {
             }
         }
 
-        private void tabADevTagCheckEdit(string strName, bool value, BulkMailTag tag, ref int nextBottom,
+        private void tabAddTagCheckEdit(string strName, bool value, BulkMailTag tag, ref int nextBottom,
                                          out int nextWidth) {
             const int INFLATION_WIDTH = 12;
             const int CHECK_EDIT_WIDTH = 12;
@@ -621,7 +621,7 @@ namespace PELDEBEX.Client.Email.Action {
 				this.next.Text = LanguageService.GetString(ResourceStringConstant.ADD_RECIPIENTS);
 				this.delete.Enabled = TreeList.SelectionArgs.Count != 0;
 
-				this.cbSelect.Visible = true;
+				this.txtLabel.Visible = true;
                 this.lbTagCheck.Visible = true;
 
 				var selectorItems = ((ParameterEventArgs<IList<IEntityItem>>)Actions.PerformAction(
@@ -630,8 +630,8 @@ namespace PELDEBEX.Client.Email.Action {
 					var entity = selectorItems.FirstOrDefault(x => x.EntityType == EntityType.None);
 					// The selector's first item with no entity type fills the label only when the
 					// box is still empty, so text the user typed is kept.
-					if (string.IsNullOrEmpty(this.cbSelect.Text) && entity != null) {
-						this.cbSelect.Text = entity.Name;
+					if (string.IsNullOrEmpty(this.txtLabel.Text) && entity != null) {
+						this.txtLabel.Text = entity.Name;
 					}
 				}
 			} else if (tabActionType == FormMode.SetMails) {
@@ -656,7 +656,7 @@ namespace PELDEBEX.Client.Email.Action {
 				this.lbFinalConfirm.Visible = false;
 
 				this.m_lvwRecipientDetails.Visible = false;
-				this.cbSelect.Visible = false;
+				this.txtLabel.Visible = false;
 				this.lbTagCheck.Visible = false;
 			} else if (tabActionType == FormMode.SetContent) {
 				this.delete.Visible = false;
@@ -664,7 +664,7 @@ namespace PELDEBEX.Client.Email.Action {
                 this.checkEditCT.Visible = false;
 				this.lbSelect.Visible = false;
 				this.lbCheckRecipients.Visible = false;
-				this.cbSelect.Visible = false;
+				this.txtLabel.Visible = false;
 				this.lbTagCheck.Visible = false;
 				this.next.Visible = true;
                 this.next.Text = LanguageService.GetString(ResourceStringConstant.PREVIOUS_PAGE);
@@ -867,7 +867,7 @@ namespace PELDEBEX.Client.Email.Action {
 				#endregion
 			}
 			// The sender label is taken from the text box as typed, and it may be empty.
-			this.BulkEmailInfo.Label = this.cbSelect.Text;
+			this.BulkEmailInfo.Label = this.txtLabel.Text;
 		}
 
 		#endregion
@@ -940,7 +940,7 @@ namespace PELDEBEX.Client.Email.Action {
 			this.lbSelect = new DevExpress.XtraEditors.LabelControl();
 			this.lbCheckRecipients = new DevExpress.XtraEditors.LabelControl();
 			this.lbTagCheck = new DevExpress.XtraEditors.LabelControl();
-			this.cbSelect = new DevExpress.XtraEditors.TextEdit();
+			this.txtLabel = new DevExpress.XtraEditors.TextEdit();
 			this.delete = new DevExpress.XtraEditors.SimpleButton();
 			this.close1 = new DevExpress.XtraEditors.SimpleButton();
 			this.next = new DevExpress.XtraEditors.SimpleButton();
@@ -1066,12 +1066,12 @@ namespace PELDEBEX.Client.Email.Action {
 			this.lbTagCheck.Text = "確定發送郵件";
 			this.lbTagCheck.BackColor = System.Drawing.Color.Transparent;
 			// 
-			// cbSelect
+			// txtLabel
 			// 
-			this.cbSelect.Location = new System.Drawing.Point(110, 464);
-			this.cbSelect.Name = "cbSelect";
-			this.cbSelect.Size = new System.Drawing.Size(161, 13);
-			this.cbSelect.TabIndex = 0;
+			this.txtLabel.Location = new System.Drawing.Point(110, 464);
+			this.txtLabel.Name = "txtLabel";
+			this.txtLabel.Size = new System.Drawing.Size(161, 13);
+			this.txtLabel.TabIndex = 0;
 			// 
 			// delete
 			// 
@@ -1122,7 +1122,7 @@ namespace PELDEBEX.Client.Email.Action {
 			this.Controls.Add(this.delete);
 			this.Controls.Add(this.lbCheckRecipients);
 			this.Controls.Add(this.lbTagCheck);
-			this.Controls.Add(this.cbSelect);
+			this.Controls.Add(this.txtLabel);
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;

@@ -53,13 +53,13 @@ namespace PELDEBEX.Client.Email.Action.Tests
                 {
                     Assert.Equal(new[] { "Anna Berg" }, form.TreeList.FindAllArgs().Select(r => r.Name));
                     Box(form, "{{Member_Level}}").Checked = true;
-                    Field<TextEdit>(form, "cbSelect").Text = "Spring News";
+                    Field<TextEdit>(form, "txtLabel").Text = "Spring News";
                     Click(form, "next");
                     Assert.Equal("Gold", Grid(form).Nodes.Single().GetValue("{{Member_Level}}"));
                     Click(form, "addRecipients");
                     Assert.True(form.TreeList.Visible);
                     Assert.True(Box(form, "{{Member_Level}}").Checked);
-                    Assert.Equal("Spring News", Field<TextEdit>(form, "cbSelect").Text);
+                    Assert.Equal("Spring News", Field<TextEdit>(form, "txtLabel").Text);
                     Click(form, "next");
                     Assert.True(Grid(form).Columns["{{FirstName}}"].OptionsColumn.AllowEdit);
                     Grid(form).Nodes.Single().SetValue("{{FirstName}}", "Annie");
