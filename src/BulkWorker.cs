@@ -353,11 +353,11 @@ namespace PELDEBEX.Client.Email.Action
                             // phone that is also labelled office, the first one added wins.
                             foreach (PELDEBEX.ServerCluster.Email.BulkMailTag bulkMailTag in m_tags)
                             {
-                                foreach (PELDEBEX.ServerCluster.Email.BulkMailTag bulkMailTag2 in bulkRecipient.Tags)
+                                foreach (PELDEBEX.ServerCluster.Email.BulkMailTag recipientTag in bulkRecipient.Tags)
                                 {
-                                    if(bulkMailTag.Name == bulkMailTag2.Name)
+                                    if(bulkMailTag.Name == recipientTag.Name)
                                     {
-                                        row[bulkMailTag.Name] = bulkMailTag2.Value;
+                                        row[bulkMailTag.Name] = recipientTag.Value;
                                         break;
                                     }
                                 }
@@ -380,11 +380,11 @@ namespace PELDEBEX.Client.Email.Action
                             row["Status"] = 0;
                             foreach (PELDEBEX.ServerCluster.Email.BulkMailTag bulkMailTag in m_tags)
                             {
-                                foreach (PELDEBEX.ServerCluster.Email.BulkMailTag bulkMailTag2 in bulkRecipient.Tags)
+                                foreach (PELDEBEX.ServerCluster.Email.BulkMailTag recipientTag in bulkRecipient.Tags)
                                 {
-                                    if (bulkMailTag.Name == bulkMailTag2.Name)
+                                    if (bulkMailTag.Name == recipientTag.Name)
                                     {
-                                        row[bulkMailTag.Name] = bulkMailTag2.Value;
+                                        row[bulkMailTag.Name] = recipientTag.Value;
                                         break;
                                     }
                                 }
