@@ -870,13 +870,13 @@ namespace PELDEBEX.Client.Email.Action
                 arg = Actions.PerformAction("Main.BusinessPanel.SupportedKeys.GetSelectedItems",
                                     "Main.BusinessPanel.Modules.ctrlBusinessPanel",
                                     this, null);
-		        IEntityItem[] item = (arg as ParameterEventArgs<IEntityItem[]>).Value;
+		        IEntityItem[] items = (arg as ParameterEventArgs<IEntityItem[]>).Value;
 
-		        if (item != null)
+		        if (items != null)
 		        {
-		            IEntityItem pro = item.FirstOrDefault(x => x.EntityType == EntityType.Project);
-		            if (String.IsNullOrEmpty(m_txtLabel.Text) && pro != null)
-			            m_txtLabel.Text = pro.Name;
+		            IEntityItem project = items.FirstOrDefault(x => x.EntityType == EntityType.Project);
+		            if (String.IsNullOrEmpty(m_txtLabel.Text) && project != null)
+			            m_txtLabel.Text = project.Name;
 		        }
             }
             else if (m_frmState == frmBulkEmailState.SelectProjectAndUnknownRecipients)
